@@ -1,0 +1,7 @@
+namespace BrateVan.CWrappers
+{
+	public class DataRoot
+	{
+		public static string path;
+	}
+}

@@ -1,0 +1,13 @@
+namespace BrateVan.CWrappers
+{
+    public enum PictureFormatEnum
+    {
+        JPEG = 500,
+        JPG2000 = 101,
+        GIF = (500+100),
+        BMP = 300,
+        PNG = 200,
+        ICO = 400
+
+    }
+}

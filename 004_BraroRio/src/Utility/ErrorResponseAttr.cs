@@ -1,0 +1,14 @@
+namespace BraroRio.Utility
+{
+    public class ErrorResponseAttr : ErrorResponse
+    {
+
+        public ErrorResponseAttr()
+        {
+
+        }
+
+        public ErrorAttribute Attribute { get; set; }
+
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace BraroRio.Utility
+{
+    public class MessageResponse
+    {
+        public List<UserMessage> response { get; set; }
+    }
+}
