@@ -59,7 +59,7 @@ namespace BrateVan.CWrappers
             [In] string strDatabaseName,
             uint iPort,
             [In] string strSocketName,
-            uint iFlags);
+            UIntPtr iFlags);
 
         [DllImport("libmysqld.dll", ExactSpelling = true), SuppressUnmanagedCodeSecurity()]
 		private static extern void
@@ -70,7 +70,7 @@ namespace BrateVan.CWrappers
 		mysql_errno(IntPtr connectionHandle);
 
         [DllImport("libmysqld.dll", ExactSpelling = true, CharSet = CharSet.Ansi)]
-		private static extern String
+		private static extern IntPtr
 		mysql_error(IntPtr connectionHandle);
 
         [DllImport("libmysqld.dll", ExactSpelling = true, CharSet = CharSet.Ansi)]
@@ -87,7 +87,7 @@ namespace BrateVan.CWrappers
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
 		private static extern int
-		mysql_real_query(IntPtr connectionHandle, [In] byte[] query, uint length);
+		mysql_real_query(IntPtr connectionHandle, [In] byte[] query, UIntPtr length);
 
         /*
          * Get the first set of results
@@ -134,7 +134,7 @@ namespace BrateVan.CWrappers
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
 		private static extern uint
-		mysql_real_escape_string(IntPtr connectionHandle, IntPtr to, IntPtr from, uint length);
+		mysql_real_escape_string(IntPtr connectionHandle, IntPtr to, IntPtr from, UIntPtr length);
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
 		private static extern uint
@@ -161,11 +161,11 @@ namespace BrateVan.CWrappers
 		mysql_thread_end();
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
-		private static extern String
+		private static extern IntPtr
 		mysql_get_client_info(IntPtr connectionHandle);
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
-		private static extern String
+		private static extern IntPtr
 		mysql_get_server_info(IntPtr connectionHandle);
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
@@ -173,6 +173,7 @@ namespace BrateVan.CWrappers
 		mysql_ping(IntPtr connectionHandle);
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
+		[return: MarshalAs(UnmanagedType.I1)]
 		private static extern bool 
 		mysql_more_results (IntPtr connectionHandle);	
 
@@ -181,14 +182,17 @@ namespace BrateVan.CWrappers
 		mysql_insert_id(IntPtr connectionHandle);
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
+		[return: MarshalAs(UnmanagedType.I1)]
 		private static extern bool 
 		mysql_autocommit(IntPtr connectionHandle, bool mode);
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
+		[return: MarshalAs(UnmanagedType.I1)]
 		private static extern bool 
 		mysql_commit(IntPtr connectionHandle);
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
+		[return: MarshalAs(UnmanagedType.I1)]
 		private static extern bool
 		mysql_rollback(IntPtr connectionHandle);
 
@@ -201,15 +205,15 @@ namespace BrateVan.CWrappers
                     return;
 
                 string[] varArgv =  { "this_program",		            // this string is not used
-									  "--log-slow-queries",
+									  "--slow-query-log",
                                       "--datadir="+dataRoot,
-                                      "--default-character-set="+MySqlWrapperUniversal.DEFAULT_CHARSET,
-                                      "--default-collation="+MySqlWrapperUniversal.DEFAULT_COLLATION,
-                                      "--language="+dataRoot,
+                                      "--character-set-server="+MySqlWrapperUniversal.DEFAULT_CHARSET,
+                                      "--collation-server="+MySqlWrapperUniversal.DEFAULT_COLLATION,
+                                      "--lc-messages-dir="+dataRoot,
                                       "--ft_min_word_len=2",
                                       "--ft_stopword_file=",        // disable stop word file
                                       "--open_files_limit=10000",
-                                      "--tmpdir="+dataRoot+"\\temp\\",
+                                      "--tmpdir="+System.IO.Path.Combine(dataRoot, "temp"),
 									  "--key_buffer_size="+DEFAULT_KEY_BUFFER_SIZE,
 									  "--join_buffer_size="+DEFAULT_JOIN_BUFFER_SIZE,
 									  "--read_rnd_buffer_size="+DEFAULT_RND_READ_BUFFER_SIZE,
@@ -262,7 +266,7 @@ namespace BrateVan.CWrappers
          */
         public override string error(IntPtr connectionHandle)
         {
-            return MySqlAPIEmbedded.mysql_error(connectionHandle);
+            return Marshal.PtrToStringAnsi(MySqlAPIEmbedded.mysql_error(connectionHandle));
         }
 
         /*
@@ -326,7 +330,7 @@ namespace BrateVan.CWrappers
          */
         public override int real_query(IntPtr connectionHandle, byte[] query, uint length)
         {
-            return MySqlAPIEmbedded.mysql_real_query(connectionHandle, query, length);
+            return MySqlAPIEmbedded.mysql_real_query(connectionHandle, query, (UIntPtr)length);
         }
 
         /*
@@ -393,7 +397,7 @@ namespace BrateVan.CWrappers
          */
         public override uint real_escape_string(IntPtr connectionHandle, IntPtr to, IntPtr from, uint length)
         {
-            return MySqlAPIEmbedded.mysql_real_escape_string(connectionHandle, to, from, length);
+            return MySqlAPIEmbedded.mysql_real_escape_string(connectionHandle, to, from, (UIntPtr)length);
         }
 
         /*
@@ -414,7 +418,7 @@ namespace BrateVan.CWrappers
                                                     String strHost, String strUser, String strPassword, String strDatabaseName,
                                                     uint iPort, String strSocketName, uint iFlags)
         {
-            return MySqlAPIEmbedded.mysql_real_connect(connectionHandle, strHost, strUser, strPassword, strDatabaseName, iPort, strSocketName, iFlags);
+            return MySqlAPIEmbedded.mysql_real_connect(connectionHandle, strHost, strUser, strPassword, strDatabaseName, iPort, strSocketName, (UIntPtr)iFlags);
         }
 
         /*
@@ -443,7 +447,7 @@ namespace BrateVan.CWrappers
          */
         public override String get_client_info(IntPtr connectionHandle)
         {
-            return MySqlAPIEmbedded.mysql_get_client_info(connectionHandle);
+            return Marshal.PtrToStringAnsi(MySqlAPIEmbedded.mysql_get_client_info(connectionHandle));
         }
 
         /*
@@ -451,7 +455,7 @@ namespace BrateVan.CWrappers
          */
         public override String get_server_info(IntPtr connectionHandle)
         {
-            return MySqlAPIEmbedded.mysql_get_server_info(connectionHandle);
+            return Marshal.PtrToStringAnsi(MySqlAPIEmbedded.mysql_get_server_info(connectionHandle));
         }
 
         /*

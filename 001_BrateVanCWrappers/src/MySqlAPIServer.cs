@@ -40,7 +40,7 @@ namespace BrateVan.CWrappers
             [In] string strDatabaseName,
             uint iPort,
             [In] string strSocketName,
-            uint iFlags);
+            UIntPtr iFlags);
 
 		[DllImport ("libmysql.dll", ExactSpelling=true), SuppressUnmanagedCodeSecurity ()]
 		private static extern void
@@ -51,7 +51,7 @@ namespace BrateVan.CWrappers
 		mysql_errno(IntPtr connectionHandle);
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
-		private static extern String
+		private static extern IntPtr
 		mysql_error(IntPtr connectionHandle);
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
@@ -60,7 +60,7 @@ namespace BrateVan.CWrappers
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
 		private static extern int
-		mysql_real_query(IntPtr connectionHandle, [In] byte[] query, uint length);
+		mysql_real_query(IntPtr connectionHandle, [In] byte[] query, UIntPtr length);
 
         /*
          * Get the first set of results
@@ -102,7 +102,7 @@ namespace BrateVan.CWrappers
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
 		private static extern uint
-		mysql_real_escape_string(IntPtr connectionHandle, IntPtr to, IntPtr from, uint length);
+		mysql_real_escape_string(IntPtr connectionHandle, IntPtr to, IntPtr from, UIntPtr length);
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
 		private static extern uint
@@ -129,11 +129,11 @@ namespace BrateVan.CWrappers
 		mysql_thread_end();
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
-		private static extern String
+		private static extern IntPtr
 		mysql_get_client_info(IntPtr connectionHandle);
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
-		private static extern String
+		private static extern IntPtr
 		mysql_get_server_info(IntPtr connectionHandle);
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
@@ -141,6 +141,7 @@ namespace BrateVan.CWrappers
 		mysql_ping(IntPtr connectionHandle);
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
+		[return: MarshalAs(UnmanagedType.I1)]
 		private static extern bool 
 		mysql_more_results (IntPtr connectionHandle);	
 
@@ -149,14 +150,17 @@ namespace BrateVan.CWrappers
 		mysql_insert_id(IntPtr connectionHandle);
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
+		[return: MarshalAs(UnmanagedType.I1)]
 		private static extern bool 
 		mysql_autocommit(IntPtr connectionHandle, bool mode);
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
+		[return: MarshalAs(UnmanagedType.I1)]
 		private static extern bool 
 		mysql_commit(IntPtr connectionHandle);
 
 		[DllImport ("libmysql.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
+		[return: MarshalAs(UnmanagedType.I1)]
 		private static extern bool
 		mysql_rollback(IntPtr connectionHandle);
 
@@ -176,7 +180,7 @@ namespace BrateVan.CWrappers
          */
         public override string error(IntPtr connectionHandle)
         {
-            return MySqlAPIServer.mysql_error(connectionHandle);
+            return Marshal.PtrToStringAnsi(MySqlAPIServer.mysql_error(connectionHandle));
         }
 
         /*
@@ -240,7 +244,7 @@ namespace BrateVan.CWrappers
          */
         public override int real_query(IntPtr connectionHandle, byte[] query, uint length)
         {
-            return MySqlAPIServer.mysql_real_query(connectionHandle, query, length);
+            return MySqlAPIServer.mysql_real_query(connectionHandle, query, (UIntPtr)length);
         }
 
         /*
@@ -307,7 +311,7 @@ namespace BrateVan.CWrappers
          */
         public override uint real_escape_string(IntPtr connectionHandle, IntPtr to, IntPtr from, uint length)
         {
-            return MySqlAPIServer.mysql_real_escape_string(connectionHandle, to, from, length);
+            return MySqlAPIServer.mysql_real_escape_string(connectionHandle, to, from, (UIntPtr)length);
         }
 
         /*
@@ -328,7 +332,7 @@ namespace BrateVan.CWrappers
                                                     String strHost, String strUser, String strPassword, String strDatabaseName,
                                                     uint iPort, String strSocketName, uint iFlags)
         {
-            return MySqlAPIServer.mysql_real_connect(connectionHandle, strHost, strUser, strPassword, strDatabaseName, iPort, strSocketName, iFlags);
+            return MySqlAPIServer.mysql_real_connect(connectionHandle, strHost, strUser, strPassword, strDatabaseName, iPort, strSocketName, (UIntPtr)iFlags);
         }
 
         /*
@@ -357,7 +361,7 @@ namespace BrateVan.CWrappers
          */
         public override String get_client_info(IntPtr connectionHandle)
         {
-            return MySqlAPIServer.mysql_get_client_info(connectionHandle);
+            return Marshal.PtrToStringAnsi(MySqlAPIServer.mysql_get_client_info(connectionHandle));
         }
 
         /*
@@ -365,7 +369,7 @@ namespace BrateVan.CWrappers
          */
         public override String get_server_info(IntPtr connectionHandle)
         {
-            return MySqlAPIServer.mysql_get_server_info(connectionHandle);
+            return Marshal.PtrToStringAnsi(MySqlAPIServer.mysql_get_server_info(connectionHandle));
         }
         
         /*
