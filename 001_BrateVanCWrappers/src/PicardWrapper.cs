@@ -442,7 +442,7 @@ namespace BrateVan.CWrappers
 				routeItems = new RouteItem[retval];
 				for (int i = 0; i < retval; i++)
 				{
-					routeItems[i] = (RouteItem)Marshal.PtrToStructure((IntPtr)((int)pRouteItems + i * 36), typeof(RouteItem));
+					routeItems[i] = (RouteItem)Marshal.PtrToStructure((IntPtr)((byte*)pRouteItems + i * 36), typeof(RouteItem));
 				}
 
 				PC_free_route_items(pRouteItems);
@@ -498,7 +498,7 @@ namespace BrateVan.CWrappers
 			routeItems = new RouteItem[retval];
 			for (int i = 0; i < retval; i++)
 			{
-				routeItems[i] = (RouteItem)Marshal.PtrToStructure((IntPtr)((int)pRouteItems + i * 36), typeof(RouteItem));
+				routeItems[i] = (RouteItem)Marshal.PtrToStructure((IntPtr)((byte*)pRouteItems + i * 36), typeof(RouteItem));
 			}
 
 			PC_free_route_items(pRouteItems);
@@ -525,7 +525,7 @@ namespace BrateVan.CWrappers
 			components = new GraphComponent[count];
 			for (int i = 0; i < components.Length; i++)
 			{
-				components[i] = (GraphComponent)Marshal.PtrToStructure(new IntPtr(Marshal.ReadInt32(new IntPtr(Marshal.ReadInt32(pComponents)), 4 * i)), typeof(GraphComponent));
+				components[i] = (GraphComponent)Marshal.PtrToStructure(Marshal.ReadIntPtr(Marshal.ReadIntPtr(pComponents), IntPtr.Size * i), typeof(GraphComponent));
 			}
 
 			PC_free_components(pComponents, count);
@@ -562,7 +562,7 @@ namespace BrateVan.CWrappers
 			}
 		}
 
-		[DllImport("picard.dll", EntryPoint = "PC_add_restriction")]
+		[DllImport("picard.dll", EntryPoint = "PC_rem_restriction")]
 		private static extern uint PC_rem_restriction(IntPtr graph, uint edge_id);
 
 		public StatusInfoManaged removeRestriction(IntPtr graph, uint edgeId)
@@ -684,7 +684,7 @@ namespace BrateVan.CWrappers
 				idsOnCoords = new uint[retval];
 				for (int i = 0; i < retval; i++)
 				{
-					idsOnCoords[i] = (uint)Marshal.PtrToStructure((IntPtr)((uint)pIds + i * sizeof(uint)), typeof(uint));
+					idsOnCoords[i] = (uint)Marshal.PtrToStructure((IntPtr)((byte*)pIds + i * sizeof(uint)), typeof(uint));
 				}
 
 				PC_free_id_array(pIds);

@@ -40,7 +40,7 @@ namespace BrateVan.CWrappers {
 
 		unsafe public static int AddResource(string resourceId, byte[] binaryData, ulong size){
             System.Text.Encoding AsciiEncoder = System.Text.Encoding.ASCII;
-            fixed(Byte *id = AsciiEncoder.GetBytes(resourceId)){
+            fixed(Byte *id = AsciiEncoder.GetBytes(resourceId + "\0")){
                 fixed(Byte *data = binaryData){
 			        return RD_addResource(id, data, size);
                 }
@@ -53,7 +53,7 @@ namespace BrateVan.CWrappers {
 
 		unsafe public static int initRDAL(string rootDir, uint cacheSize){
             System.Text.Encoding AsciiEncoder = System.Text.Encoding.ASCII;
-            fixed(Byte *bytes = AsciiEncoder.GetBytes(rootDir)){
+            fixed(Byte *bytes = AsciiEncoder.GetBytes(rootDir + "\0")){
                 if(RD_Initialize(bytes, cacheSize) != 0)
                     return 0;
             }
@@ -66,7 +66,7 @@ namespace BrateVan.CWrappers {
 			mem_pt value;
 			System.Text.Encoding AsciiEncoder = System.Text.Encoding.ASCII;
 			if(path != null){
-                fixed(Byte *bytes = AsciiEncoder.GetBytes(path)){
+                fixed(Byte *bytes = AsciiEncoder.GetBytes(path + "\0")){
 				    value = RD_getResourceNames(bytes);
                 }
 			}

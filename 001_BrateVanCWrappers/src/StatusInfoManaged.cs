@@ -20,7 +20,7 @@ namespace BrateVan.CWrappers
 			error2 = st.error2;
 			unsafe
 			{
-				if ((UInt32)st.description != 0)
+				if (st.description != null)
 				{
 					description = Marshal.PtrToStringAnsi((IntPtr)st.description);
 				} 
