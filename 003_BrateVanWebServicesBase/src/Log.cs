@@ -44,7 +44,7 @@ namespace BrateVan.WebServicesBase
             DateTime now = DateTime.Now;
             dateTimeSuffix = now.ToString("yyyy-MM-dd");
 
-            string separator = folder.EndsWith(@"\") ? "" : @"\";
+            string separator = folder.EndsWith(Path.DirectorySeparatorChar.ToString()) ? "" : Path.DirectorySeparatorChar.ToString();
 
             return folder + separator + fileName + "-" + dateTimeSuffix + "." + extention;
         }
@@ -540,7 +540,7 @@ namespace BrateVan.WebServicesBase
 
         public static void saveToFile(string fileName, string text)
         {
-            string separator = folder.EndsWith(@"\") ? "" : @"\";
+            string separator = folder.EndsWith(Path.DirectorySeparatorChar.ToString()) ? "" : Path.DirectorySeparatorChar.ToString();
             string target = folder + separator + fileName;
             CommonUtils.writeString2File(text, target);
         }

@@ -38,7 +38,7 @@ namespace BrateVan.WebServicesBase
 
         public static string getSelectQuery(string databaseName, string tableName)
         {
-            return "SELECT request_id, user_name, ip, method_name, result_code, error_description, time_taken, time, parameters, atlas_name FROM " + databaseName + "." + tableName;
+            return "SELECT id, user_name, ip, method_name, result_code, error_description, time_taken, time, parameters, atlas_name FROM " + databaseName + "." + tableName;
         }
     }
 
@@ -134,7 +134,7 @@ namespace BrateVan.WebServicesBase
                                         if (value.Value == null)
                                             parameters += "NULL\r\n";
                                         else
-                                            parameters += "N/A";
+                                            parameters += "N/A\r\n";
 
                                 }
 
@@ -181,11 +181,11 @@ namespace BrateVan.WebServicesBase
             try
             {
                 mutex.WaitOne();
-                String tableName = LOG_TABLENAME_PREFIX + CommonUtils.MONTHS[(int)month];
+                String tableName = LOG_TABLENAME_PREFIX + DateTime.Now.Year.ToString() + CommonUtils.MONTHS[(int)month];
                 if(!dataManager.tableExists(LOG_DATABASENAME, tableName))
                     return -1;
 
-                String sqlQuery = "SELECT count(id) FROM " + tableName;
+                String sqlQuery = "SELECT count(id) FROM " + tableName + " WHERE user_name = '" + dataAccess.mySql.getEscapeString(userName) + "'";
                 query = dataAccess.mySql.executeQuery(sqlQuery, LOG_DATABASENAME);
                 if (!query.succes)
                     return -1;

@@ -350,8 +350,8 @@ namespace BrateVan.WebServicesBase
             this.safetyArea = (MapClipRectangleStruct)info.GetValue("safetyArea", typeof(MapClipRectangleStruct));
             this.coordsRecountToResultAtlas = (MapClipRectangleStruct)info.GetValue("coordsRecountToResultAtlas", typeof(MapClipRectangleStruct));
             this.screenEdges = (MapClipRectangleStruct)info.GetValue("screenEdges", typeof(MapClipRectangleStruct));
-            this.x = 0;
-            this.y = 0;
+            this.x = (int)info.GetValue("x", typeof(int));
+            this.y = (int)info.GetValue("y", typeof(int));
             this.hybrids = (HybridInfo[])info.GetValue("hybrids", typeof(HybridInfo[]));
         }
 
@@ -469,7 +469,7 @@ namespace BrateVan.WebServicesBase
         {
             this.Name = (string) info.GetValue("name", typeof(string));
             this.Value = info.GetValue("value", typeof(object));
-            var type = this.Value.GetType().ToString();
+            var type = this.Value?.GetType().ToString();
         }
         #endregion
         public override string ToString()

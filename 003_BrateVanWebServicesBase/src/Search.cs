@@ -158,7 +158,7 @@ namespace BrateVan.WebServicesBase
 								ArrayList rowStructList = new ArrayList();
 								while (dataReader.readNextRow())
 								{
-									if (maxRecordCount >= 0 && rowCount >= maxRecordCount)
+									if (maxRecordCount > 0 && rowCount >= maxRecordCount)
 									{
 										break;
 									}
@@ -272,9 +272,9 @@ namespace BrateVan.WebServicesBase
 							{
 								found = true;
 								RowStruct[] rowPom = resPom[i].rowStructs;
-								resPom[i].rowStructs = new RowStruct[pageSize];
 								if (rowPom.Length > pageSize)
 								{
+									resPom[i].rowStructs = new RowStruct[pageSize];
 									for (int j = 0; j < pageSize; j++)
 									{
 										resPom[i].rowStructs[j] = rowPom[j];

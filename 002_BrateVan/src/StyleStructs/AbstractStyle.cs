@@ -6,7 +6,8 @@ namespace BrateVan.StyleStructs
   /// style of a map entity, handed to the renderer as bytes
   /// </summary>
   /// <remarks>
-  /// every style starts with the same header: uint styleID, byte style type, uint length of the whole style in bytes
+  /// every style starts with the same header: uint styleID, byte style type, uint length of the whole style in bytes,
+  /// then int entityID, int offset_x, int offset_y, background colour (a, r, g, b)
   /// </remarks>
   public abstract class AbstractStyle
   {
@@ -14,6 +15,36 @@ namespace BrateVan.StyleStructs
     /// id of the style
     /// </summary>
     public uint styleID;
+    /// <summary>
+    /// type of the entity the style is for
+    /// </summary>
+    public int entityID;
+    /// <summary>
+    /// horizontal offset of the drawing in pixels
+    /// </summary>
+    public int offset_x;
+    /// <summary>
+    /// vertical offset of the drawing in pixels
+    /// </summary>
+    public int offset_y;
+    /// <summary>
+    /// background colour
+    /// </summary>
+    public ARGB backgroundColor;
+
+    /// <summary>
+    /// ctor
+    /// </summary>
+    protected AbstractStyle() {
+    }
+
+    /// <summary>
+    /// ctor
+    /// </summary>
+    /// <param name="styleID">id of the style</param>
+    protected AbstractStyle(uint styleID) {
+      this.styleID = styleID;
+    }
 
     /// <summary>
     /// type of the style in the header
@@ -35,6 +66,10 @@ namespace BrateVan.StyleStructs
         writer.Write(styleID);
         writer.Write(styleType);
         writer.Write((uint)0);
+        writer.Write(entityID);
+        writer.Write(offset_x);
+        writer.Write(offset_y);
+        backgroundColor.write(writer);
         writeData(writer);
         writer.Flush();
         byte[] bytes = stream.ToArray();
