@@ -110,6 +110,7 @@ namespace BraroRio
             if (IsApplicationRunning())
             {
                 Application.Current.Shutdown();
+                return;
             }
             InitializeComponent();
 
@@ -942,6 +943,7 @@ namespace BraroRio
 
                                 Add2Console(string.Format("Recieve tm8.tacho.unlock."), true);
                                 Add2Log(string.Format("Recieve tm8.tacho.unlock."), true);
+                                _currentSettings.CheckingInterval = Properties.Settings.Default.CheckingInterval;
                                 MyProgressBar.Maximum = _currentSettings.CheckingInterval;
                                 Timer.Stop();
                                 Timer.Start();
@@ -1713,6 +1715,7 @@ namespace BraroRio
             Add2Log(string.Format("{0} has been added", device.Properties["Caption"].Value), true);
             SCardmgr.initialize();
             listOfReaders = SCardmgr.getReadersList();
+            if (PCSC_Monitor != null) PCSC_Monitor.Cancel();
             PCSC_Monitor = CreateMonitoring(listOfReaders);
             dictCardSession.Clear();
             foreach (SCardmgr reader in listOfReaders)
@@ -1740,6 +1743,7 @@ namespace BraroRio
             Add2Log(string.Format("{0} has been removed", device.Properties["Caption"].Value), true);
             SCardmgr.initialize();
             listOfReaders = SCardmgr.getReadersList();
+            if (PCSC_Monitor != null) PCSC_Monitor.Cancel();
             PCSC_Monitor = CreateMonitoring(listOfReaders);
             dictCardSession.Clear();
             foreach (SCardmgr reader in listOfReaders)

@@ -125,8 +125,8 @@ namespace BraroRio
                 Log.writeInfo(String.Format("TCardReader_Read - reader \"{0}\" - protocol difference (Dtco = T1,  Cardreader = T0) AnswerLength !=2, ADPU 0x00C00000 is transmited to card", tmpReader.ReaderName));                
                 ADPU = new Byte[5] { 0x00, 0xC0, 0x00, 0x00, 0x00 };
                 ADPU[4] = Answer[1];
-                AnswerLength = 255;
                 Answer = tmpReader.SCardTx(ADPU, 5);
+                AnswerLength = Answer.Length;
                 return 0;
             }
             return -1;
@@ -136,7 +136,7 @@ namespace BraroRio
             Byte[] T1Select = new Byte[7] { 0x00, 0xA4, 0x02, 0x0C, 0x02, 0x00, 0x05 };
             Byte[] responseBuffer = new Byte[255];
             responseBuffer = tmpReader.SCardTx(T1Select, Convert.ToUInt32(T1Select.Length));
-            if (responseBuffer.Length < 2 || (responseBuffer[0] != 0x90 && responseBuffer[1] != 0x00))
+            if (responseBuffer.Length < 2 || (responseBuffer[0] != 0x90 || responseBuffer[1] != 0x00))
                 return responseBuffer;
             T1Select = new Byte[5] { 0x00, 0xB0, 0x00, 0x00, 0x04 };
             responseBuffer = new Byte[255];
@@ -148,7 +148,7 @@ namespace BraroRio
             Byte[] T1Select = new Byte[7] { 0x00, 0xA4, 0x02, 0x0C, 0x02, 0x00, 0x02 };
             Byte[] responseBuffer = new Byte[255];
             responseBuffer = tmpReader.SCardTx(T1Select, Convert.ToUInt32(T1Select.Length));
-            if (responseBuffer.Length < 2 || (responseBuffer[0] != 0x90 && responseBuffer[1] != 0x00))
+            if (responseBuffer.Length < 2 || (responseBuffer[0] != 0x90 || responseBuffer[1] != 0x00))
                 return responseBuffer;
             T1Select = new Byte[5] { 0x00, 0xB0, 0x00, 0x01, 0x08 };
             responseBuffer = new Byte[255];
@@ -160,12 +160,12 @@ namespace BraroRio
             Byte[] T1Select = new Byte[11] { 0x00, 0xA4, 0x04, 0x0C, 0x06, 0xFF, 0x54, 0x41, 0x43, 0x48, 0x4F };
             Byte[] responseBuffer = new Byte[255];
             responseBuffer = tmpReader.SCardTx(T1Select, Convert.ToUInt32(T1Select.Length));
-            if (responseBuffer.Length < 2 || (responseBuffer[0] != 0x90 && responseBuffer[1] != 0x00))
+            if (responseBuffer.Length < 2 || (responseBuffer[0] != 0x90 || responseBuffer[1] != 0x00))
                 return responseBuffer;
             T1Select = new Byte[7] { 0x00, 0xA4, 0x02, 0x0C, 0x02, 0x05, 0x20 };
             responseBuffer = new Byte[255];
             responseBuffer = tmpReader.SCardTx(T1Select, Convert.ToUInt32(T1Select.Length));
-            if (responseBuffer.Length < 2 || (responseBuffer[0] != 0x90 && responseBuffer[1] != 0x00))
+            if (responseBuffer.Length < 2 || (responseBuffer[0] != 0x90 || responseBuffer[1] != 0x00))
                 return responseBuffer;
             T1Select = new Byte[5] { 0x00, 0xB0, 0x00, 0x01, 0x10 };
             responseBuffer = new Byte[255];

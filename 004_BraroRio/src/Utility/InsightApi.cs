@@ -331,13 +331,13 @@ namespace BraroRio.Utility
 
             request.ContentLength = parameters.Length;
 
-            using (var writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII))
-            {
-                writer.Write(parameters);
-            }
-
             try
             {
+                using (var writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII))
+                {
+                    writer.Write(parameters);
+                }
+
                 using (var reader = new StreamReader(request.GetResponse().GetResponseStream() ?? Stream.Null))
                 {
                     var reply = reader.ReadToEnd();
