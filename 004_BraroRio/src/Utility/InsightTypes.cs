@@ -20,8 +20,6 @@ namespace BraroRio.Utility
     /// </summary>
     public class ErrorAttribute
     {
-        public string Name { get; set; }
-        public string Message { get; set; }
     }
 
     /// <summary>
@@ -43,11 +41,10 @@ namespace BraroRio.Utility
     }
 
     /// <summary>
-    /// role of the user in the access token ("rol"): organisation id and role
+    /// role of the user in the access token ("rol"): its organisation id
     /// </summary>
     public class JwtRol
     {
         public string Oid { get; set; }
-        public string Rol { get; set; }
     }
 }
