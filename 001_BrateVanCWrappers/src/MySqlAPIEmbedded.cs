@@ -235,6 +235,7 @@ namespace BrateVan.CWrappers
                     throw new Exception("Cannot start embedded MySql server\r\n");
 
                 initialized = true;
+                AppDomain.CurrentDomain.ProcessExit += delegate { mysql_server_end(); };
             }
             finally
             {

@@ -31,6 +31,9 @@ namespace CWrappersExample
       } catch (MySqlException e) {
         Console.WriteLine("cannot connect: " + e.ErrorCode + " " + e.Message);
         return 2;
+      } catch (Exception e) {
+        Console.WriteLine("cannot connect: " + e.Message.Trim());
+        return 2;
       }
 
       using (mySql) {

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using BrateVan.CWrappers;
 using Xunit;
@@ -12,13 +13,22 @@ namespace BrateVan.Tests
   public class EmbeddedMySqlTests
   {
     [Fact]
-    public void EmbeddedServerRunsOnDataFolder() {
+    public void EmbeddedServerRunsOnDataFolderOfLastStart() {
       DataRoot.path = Path.Combine(Path.GetTempPath(), "bratevan-" + Guid.NewGuid().ToString("N"));
-      Directory.CreateDirectory(Path.Combine(DataRoot.path, "temp"));
+      // the first start, in a process of its own (libmariadbd starts once a process): the example writes and exits
+      ProcessStartInfo example = new ProcessStartInfo("mono", "CWrappersExample.exe --embedded " + DataRoot.path
+        + " \"CREATE DATABASE embedded\" \"CREATE TABLE embedded.items (id INT, label VARCHAR(20))\" \"SELECT 1\"");
+      example.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+      example.UseShellExecute = false;
+      example.RedirectStandardOutput = true;
+      using (Process process = Process.Start(example)) {
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, output);
+      }
       using (MySqlWrapperUniversal mySql = new MySqlWrapperUniversal()) {
         Assert.Equal(DataRoot.path, mySql.getDataRoot());
-        mySql.executeNonQuery("CREATE DATABASE embedded", null);
-        mySql.executeScript("CREATE TABLE items (id INT, label VARCHAR(20)); INSERT INTO items VALUES (7, 'seven')", "embedded");
+        mySql.executeScript("INSERT INTO items VALUES (7, 'seven'); INSERT INTO items VALUES (8, 'eight')", "embedded");
         Assert.Equal("seven", mySql.ExecuteScalar<string>("SELECT label FROM items WHERE id = 7", "embedded"));
         Assert.True(Directory.Exists(Path.Combine(DataRoot.path, "embedded")));
       }
