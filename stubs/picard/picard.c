@@ -521,33 +521,41 @@ static double edgeCost(Edge *edge, double length, const VirtualCar *car, int opt
 typedef struct {
     double cost;
     double length;
+    uint32_t vertex;    /* the vertex the label reaches */
     uint32_t viaEdge;   /* index + 1 of the edge the vertex is reached by, 0 at the start */
+    uint32_t previous;  /* the label it is reached from */
     int done;
 } Label;
 
-/* Dijkstra over the vertices from start; stops at end (when not 0) or beyond maxLength (when > 0) */
+/* labels: 0 at the start, then 2 an edge, one for each direction (to its end, to its start), so that a turn
+   restriction is checked against the edge a route really comes by */
+#define LABEL_COUNT(graph) (2 * (graph)->edgeCount + 1)
+
+/* Dijkstra over the edges from start; stops at end (when not 0) or beyond maxLength (when > 0) */
 static Label *search(Graph *graph, uint32_t start, uint32_t end, const VirtualCar *car, int optimization, float coef,
                      double maxLength, int ignoreDirections)
 {
-    uint32_t i, v;
-    Label *labels = calloc(graph->vertexCount + 1, sizeof(Label));
+    uint32_t i, l;
+    Label *labels = calloc(LABEL_COUNT(graph), sizeof(Label));
     if (labels == NULL)
         return NULL;
-    for (i = 0; i <= graph->vertexCount; i++)
-        labels[i].cost = INFINITY;
-    labels[start].cost = 0;
+    for (l = 0; l < LABEL_COUNT(graph); l++)
+        labels[l].cost = INFINITY;
+    labels[0].cost = 0;
+    labels[0].vertex = start;
 
     for (;;) {
-        uint32_t best = 0;
-        for (v = 1; v <= graph->vertexCount; v++)
-            if (!labels[v].done && labels[v].cost < INFINITY && (best == 0 || labels[v].cost < labels[best].cost))
-                best = v;
-        if (best == 0 || best == end)
+        uint32_t best = LABEL_COUNT(graph), vertex;
+        for (l = 0; l < LABEL_COUNT(graph); l++)
+            if (!labels[l].done && labels[l].cost < INFINITY && (best == LABEL_COUNT(graph) || labels[l].cost < labels[best].cost))
+                best = l;
+        if (best == LABEL_COUNT(graph) || labels[best].vertex == end)
             break;
         labels[best].done = 1;
+        vertex = labels[best].vertex;
         for (i = 0; i < graph->edgeCount; i++) {
             Edge *edge = &graph->edges[i];
-            int forward = edge->start == best, backward = edge->end == best;
+            int forward = edge->start == vertex, backward = edge->end == vertex;
             uint32_t next;
             double length, cost;
             if (edge->removed || !(forward || backward) || !passable(edge, car))
@@ -564,40 +572,51 @@ static Label *search(Graph *graph, uint32_t start, uint32_t end, const VirtualCa
             }
             if (labels[best].viaEdge != 0 && findTurn(graph, graph->edges[labels[best].viaEdge - 1].id, edge->id) >= 0)
                 continue;
-            next = forward ? edge->end : edge->start;
-            if (graph->vertices[next - 1].removed)
+            if (graph->vertices[(forward ? edge->end : edge->start) - 1].removed)
                 continue;
             length = edgeLength(graph, edge);
             if (maxLength > 0 && labels[best].length + length > maxLength)
                 continue;
             cost = labels[best].cost + edgeCost(edge, length, car, optimization, coef);
+            next = 2 * i + (forward ? 1 : 2);
             if (cost < labels[next].cost) {
                 labels[next].cost = cost;
                 labels[next].length = labels[best].length + length;
+                labels[next].vertex = forward ? edge->end : edge->start;
                 labels[next].viaEdge = i + 1;
+                labels[next].previous = best;
             }
         }
     }
     return labels;
 }
 
-static void fillItem(Graph *graph, Label *labels, uint32_t vertex, RouteItem *item)
+/* the cheapest label that reaches vertex by an edge, LABEL_COUNT when none does */
+static uint32_t bestLabel(Graph *graph, Label *labels, uint32_t vertex)
 {
-    Edge *edge = &graph->edges[labels[vertex].viaEdge - 1];
-    uint32_t previous = edge->start == vertex ? edge->end : edge->start;
-    item->edgeId = edge->id;
-    item->startVertexId = previous;
-    item->endVertexId = vertex;
-    item->length = labels[vertex].length - labels[previous].length;
-    item->cost = labels[vertex].cost - labels[previous].cost;
-    item->totalLength = labels[vertex].length;
+    uint32_t l, best = LABEL_COUNT(graph);
+    for (l = 1; l < LABEL_COUNT(graph); l++)
+        if (labels[l].vertex == vertex && labels[l].cost < INFINITY && (best == LABEL_COUNT(graph) || labels[l].cost < labels[best].cost))
+            best = l;
+    return best;
+}
+
+static void fillItem(Graph *graph, Label *labels, uint32_t label, RouteItem *item)
+{
+    Label *previous = &labels[labels[label].previous];
+    item->edgeId = graph->edges[labels[label].viaEdge - 1].id;
+    item->startVertexId = previous->vertex;
+    item->endVertexId = labels[label].vertex;
+    item->length = labels[label].length - previous->length;
+    item->cost = labels[label].cost - previous->cost;
+    item->totalLength = labels[label].length;
 }
 
 int PC_alg_astar(Graph *graph, uint32_t start, uint32_t end, const VirtualCar *car, int optimization, float coef,
                  RouteItem **items, double *length, int ignoreDirections)
 {
     Label *labels;
-    uint32_t v;
+    uint32_t l, last;
     int count = 0, i;
     *items = NULL;
     *length = 0;
@@ -610,18 +629,14 @@ int PC_alg_astar(Graph *graph, uint32_t start, uint32_t end, const VirtualCar *c
         setStatus(RESULT_INTERNAL_ERROR, "out of memory");
         return -1;
     }
-    if (labels[end].cost < INFINITY) {
-        for (v = end; v != start; count++) {
-            Edge *edge = &graph->edges[labels[v].viaEdge - 1];
-            v = edge->start == v ? edge->end : edge->start;
-        }
+    last = start == end ? LABEL_COUNT(graph) : bestLabel(graph, labels, end);
+    if (last < LABEL_COUNT(graph)) {
+        for (l = last; l != 0; l = labels[l].previous)
+            count++;
         *items = malloc(sizeof(RouteItem) * (count + 1));
-        for (v = end, i = count - 1; i >= 0; i--) {
-            Edge *edge = &graph->edges[labels[v].viaEdge - 1];
-            fillItem(graph, labels, v, &(*items)[i]);
-            v = edge->start == v ? edge->end : edge->start;
-        }
-        *length = labels[end].length;
+        for (l = last, i = count - 1; i >= 0; i--, l = labels[l].previous)
+            fillItem(graph, labels, l, &(*items)[i]);
+        *length = labels[last].length;
     }
     free(labels);
     setStatus(RESULT_OK, count == 0 ? "route not found" : NULL);
@@ -645,8 +660,8 @@ int PC_alg_range(Graph *graph, uint32_t start, const VirtualCar *car, RouteItem 
     }
     *items = malloc(sizeof(RouteItem) * (graph->vertexCount + 1));
     for (v = 1; v <= graph->vertexCount; v++)
-        if (labels[v].viaEdge != 0)
-            fillItem(graph, labels, v, &(*items)[count++]);
+        if (v != start && bestLabel(graph, labels, v) < LABEL_COUNT(graph))
+            fillItem(graph, labels, bestLabel(graph, labels, v), &(*items)[count++]);
     free(labels);
     setStatus(RESULT_OK, NULL);
     return count;

@@ -106,6 +106,16 @@ namespace BrateVan.Tests
       Assert.Equal(new uint[] { 3 }, Route(picard, graph, a, c, Car(250), out length));
       Assert.Equal(404, picard.removeRestriction(graph, 3).error);
 
+      // D(700,400): C - D, and D -> B one way; the turn from A - C to C - D is forbidden, so the route to D turns at B
+      picard.addEdgeByCoords(graph, 300, 400, 700, 400, 4, 0, 1, 0, 50, 0);
+      picard.addEdgeByCoords(graph, 700, 400, 300, 0, 7, 0, 1, (short)EdgeFlagsEnum.POSITIVE, 50, 0);
+      uint d;
+      picard.getVertexByCoords(graph, 700, 400, out d);
+      Assert.Equal(new uint[] { 3, 4 }, Route(picard, graph, a, d, Car(250), out length));
+      picard.addRestriction(graph, 3, 4);
+      Assert.Equal(new uint[] { 1, 2, 4 }, Route(picard, graph, a, d, Car(250), out length));
+      Assert.Equal(1100, length);
+
       RouteItem[] reach;
       picard.algorithmRange(graph, a, Car(0), out reach, 350, false);
       Assert.Equal(new uint[] { 1 }, Array.ConvertAll(reach, item => item.edgeId));
