@@ -29,6 +29,8 @@ void *pj_init_plus(const char *definition)
     strcpy(text, definition);
     if (strstr(text, "+type=crs") == NULL)
         strcat(text, " +type=crs");
+    /* "+init=epsg:4326" and the like, read as PROJ.4 read them */
+    proj_context_use_proj4_init_rules(PJ_DEFAULT_CTX, 1);
     crs = proj_create(PJ_DEFAULT_CTX, text);
     free(text);
     if (crs == NULL)
@@ -40,6 +42,12 @@ void *pj_init_plus(const char *definition)
         return NULL;
     }
     type = proj_get_type(crs);
+    if (type == PJ_TYPE_BOUND_CRS) {
+        /* +towgs84 and the like bind a datum shift to the CRS: its source CRS tells whether it is lat/long */
+        PJ *source = proj_get_source_crs(PJ_DEFAULT_CTX, crs);
+        type = proj_get_type(source);
+        proj_destroy(source);
+    }
     shim->crs = crs;
     shim->latlong = type == PJ_TYPE_GEOGRAPHIC_2D_CRS || type == PJ_TYPE_GEOGRAPHIC_3D_CRS;
     return shim;

@@ -132,8 +132,22 @@ namespace BrateVan.Tests
       Assert.Equal(0, ProjWrapper.pj_transform(utm, latLong, 1, 1, x, y, null));
       Assert.Equal(Lon, x[0] * 180 / Math.PI, 9);
       Assert.Equal(Lat, y[0] * 180 / Math.PI, 9);
+
+      // "+init=" read as PROJ.4 read it; lat/long with a datum shift in radians too (Prague, WGS 84 to Bessel)
+      IntPtr wgs84 = ProjWrapper.pj_init_plus("+init=epsg:4326");
+      IntPtr bessel = ProjWrapper.pj_init_plus("+proj=latlong +ellps=bessel +towgs84=589,76,480,0,0,0,0");
+      x[0] = 14.421 * Math.PI / 180;
+      y[0] = 50.087 * Math.PI / 180;
+      Assert.Equal(0, ProjWrapper.pj_transform(wgs84, bessel, 1, 1, x, y, null));
+      Assert.Equal(14.4220213, x[0] * 180 / Math.PI, 7);
+      Assert.Equal(50.0877067, y[0] * 180 / Math.PI, 7);
+      Assert.Equal(0, ProjWrapper.pj_transform(bessel, wgs84, 1, 1, x, y, null));
+      Assert.Equal(14.421, x[0] * 180 / Math.PI, 7);
+      Assert.Equal(50.087, y[0] * 180 / Math.PI, 7);
       ProjWrapper.pj_free(utm);
       ProjWrapper.pj_free(latLong);
+      ProjWrapper.pj_free(bessel);
+      ProjWrapper.pj_free(wgs84);
     }
   }
 }
