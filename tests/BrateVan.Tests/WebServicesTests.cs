@@ -218,6 +218,11 @@ namespace BrateVan.Tests
       Assert.Equal(105, entities[3].xMax);
       Assert.Equal(43u, entities[3].styleId);
       Assert.Equal(styles[3].ToBytes().Length, BitConverter.ToInt32(styles[3].ToBytes(), 5));
+
+      // converted again, as a service does each time it draws them: the same entities
+      Assert.Equal(ResultInfo.RESULT_OK, UserObjects.convertToAbstractEntities(new AbstractUserDefinedEntity[] { line, polygon }, clip, ref styleId, out entities, out styles).resultCode);
+      Assert.Equal(new[] { 0, 0, 100, 200 }, ((LineEntity)entities[0]).vectors[0].data);
+      Assert.Equal(new[] { 400, 600, 420, 600, 420, 580 }, ((PolygonEntity)entities[1]).vectors[0].data);
     }
 
     [Fact]

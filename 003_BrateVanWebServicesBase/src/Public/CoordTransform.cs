@@ -23,10 +23,11 @@ namespace BrateVan.Public
         }
 
         /// <summary>
-        /// pairs x1, y1, x2, y2, ... of longitude, latitude in microdegrees, to internal coordinates
+        /// pairs x1, y1, x2, y2, ... of longitude, latitude in microdegrees, to internal coordinates in a new array
         /// </summary>
         public static void phiLambda2InternalCoords(ref int[] coords, Atlas atlas)
         {
+            coords = (int[])coords.Clone();
             for (int i = 0; i + 1 < coords.Length; i += 2)
                 phiLambda2InternalCoords(ref coords[i], ref coords[i + 1], atlas);
         }
@@ -50,10 +51,11 @@ namespace BrateVan.Public
         }
 
         /// <summary>
-        /// pairs x1, y1, x2, y2, ... of pixels of the map clip to internal coordinates
+        /// pairs x1, y1, x2, y2, ... of pixels of the map clip to internal coordinates in a new array
         /// </summary>
         public static void screen2InternalCoords(ref int[] coords, MapClip mapClip)
         {
+            coords = (int[])coords.Clone();
             for (int i = 0; i + 1 < coords.Length; i += 2)
                 screen2InternalCoords(ref coords[i], ref coords[i + 1], mapClip);
         }
