@@ -153,11 +153,13 @@ namespace BraroRio
         }
 
         /// <summary>
-        /// send an APDU to the card
+        /// send an APDU to the card (connecting to it when needed)
         /// </summary>
         /// <returns>the card's answer with its status word; empty when the transmission failed</returns>
         public byte[] SCardTx(byte[] apdu, uint length)
         {
+            if (CardHandle == 0)
+                openCard();
             byte[] answer = new byte[258];
             IntPtr answerLength = (IntPtr)answer.Length;
             IntPtr request = WinSCard.IoRequest(ActiveProtocol == WinSCard.SCARD_PROTOCOL_T1 ? WinSCard.SCARD_PROTOCOL_T1 : WinSCard.SCARD_PROTOCOL_T0);

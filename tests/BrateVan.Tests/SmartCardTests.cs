@@ -104,6 +104,8 @@ namespace BrateVan.Tests
         Assert.Contains("00-84-00-00-08", card.Apdus);
         Assert.True(reader.closeCard());
         Assert.Equal(0, reader.CardHandle);
+        // closed after an unlock, the card in the reader still answers
+        Assert.Equal(new byte[] { 0x6D, 0x00 }, MarkSmith.GetCardChipSN(reader));
       }
     }
 
