@@ -1,8 +1,11 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Resources;
 using System.Text;
+using System.Xml.Linq;
 using BraroRio;
 using BraroRio.lanlavia.Message;
 using BraroRio.lanlavia.Session;
@@ -25,6 +28,19 @@ namespace BrateVan.Tests
       Assert.Equal("1", settings.TachoDayRange);
       Assert.Equal(-1, settings.DefaultOrganisation);
       Assert.Equal(Path.Combine(settings.DebugFolderPath, "InfoLog-" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt"), settings.DebugFilePath);
+    }
+
+    [Fact]
+    public void StartupUriNamesCompiledMainWindow() {
+      string app = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "004_BraroRio", "src", "App.xaml");
+      string startupUri = XDocument.Load(app).Root.Attribute("StartupUri").Value;
+      List<string> pages = new List<string>();
+      using (ResourceReader resources = new ResourceReader(typeof(WS).Assembly.GetManifestResourceStream("BraroRio.g.resources")))
+        foreach (DictionaryEntry resource in resources)
+          pages.Add((string)resource.Key);
+      // WPF resolves it from the application root, or from App.xaml's folder
+      foreach (string baseUri in new[] { "http://application/", "http://application/src/App.xaml" })
+        Assert.Contains(Path.ChangeExtension(new Uri(new Uri(baseUri), startupUri).AbsolutePath.TrimStart('/').ToLowerInvariant(), ".baml"), pages);
     }
 
     static string Base64Url(string json) {
