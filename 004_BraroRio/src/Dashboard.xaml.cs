@@ -55,7 +55,17 @@ namespace BraroRio
         private void btnCheck_Click(object sender, RoutedEventArgs e)
         {
             if (_checkingWindow == null)
+            {
                 _checkingWindow = new CheckingWindow(this, _mainwindow);
+                // closed with its close button: the windows and the polling back as after Cancel, and a new one next time
+                _checkingWindow.Closed += delegate
+                {
+                    IsEnabled = true;
+                    _mainwindow.IsEnabled = true;
+                    _mainwindow.Timer.Start();
+                    _checkingWindow = null;
+                };
+            }
             _checkingWindow.Show("");
         }
 

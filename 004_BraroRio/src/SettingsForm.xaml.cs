@@ -101,6 +101,13 @@ namespace BraroRio
                 tbkStatus.Text = "The checking interval and the time-out must be whole numbers of at least 1.";
                 return;
             }
+            DateTime downloadTime;
+            if (!DateTime.TryParseExact(tbxTachoDownloader.Text, "H:m", System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.None, out downloadTime))
+            {
+                tbkStatus.Text = "The download time must be hours:minutes, as 2:00.";
+                return;
+            }
             Properties.Settings.Default.AuthProvider = Math.Max(0, cbxProvider.SelectedIndex);
             Properties.Settings.Default.UserName = tbxUserName.Text;
             Properties.Settings.Default.PassWord = pbxPassword.Password;
