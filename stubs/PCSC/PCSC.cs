@@ -9,8 +9,6 @@ namespace PCSC
 {
     public enum SCardScope
     {
-        User = 0,
-        Terminal = 1,
         System = 2
     }
 
@@ -44,34 +42,21 @@ namespace PCSC
     public class CardStatusEventArgs : EventArgs
     {
         public string ReaderName { get; private set; }
-        public SCRState State { get; private set; }
-        public byte[] Atr { get; private set; }
 
-        public CardStatusEventArgs(string readerName, SCRState state, byte[] atr)
+        public CardStatusEventArgs(string readerName)
         {
             ReaderName = readerName;
-            State = state;
-            Atr = atr;
         }
     }
 
     public class StatusChangeEventArgs : EventArgs
     {
         public string ReaderName { get; private set; }
-        public SCRState LastState { get; private set; }
         public SCRState NewState { get; private set; }
-
-        public StatusChangeEventArgs(string readerName, SCRState lastState, SCRState newState)
-        {
-            ReaderName = readerName;
-            LastState = lastState;
-            NewState = newState;
-        }
     }
 
     public delegate void CardInsertedEvent(object sender, CardStatusEventArgs e);
     public delegate void CardRemovedEvent(object sender, CardStatusEventArgs e);
-    public delegate void StatusChangeEvent(object sender, StatusChangeEventArgs e);
     public delegate void MonitorExceptionEvent(object sender, PCSCException ex);
 
     /// <summary>
@@ -84,7 +69,7 @@ namespace PCSC
     /// <summary>
     /// watches readers in a thread of its own
     /// </summary>
-    public class SCardMonitor : IDisposable
+    public class SCardMonitor
     {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         private struct ReaderState
@@ -132,7 +117,6 @@ namespace PCSC
 
         public event CardInsertedEvent CardInserted;
         public event CardRemovedEvent CardRemoved;
-        public event StatusChangeEvent StatusChanged;
         public event MonitorExceptionEvent MonitorException;
 
         public SCardMonitor(SCardContext context, SCardScope scope)
@@ -155,7 +139,7 @@ namespace PCSC
             thread.Start();
         }
 
-        private long getStatusChange(IntPtr context, string[] names, SCRState[] states, byte[][] atrs)
+        private long getStatusChange(IntPtr context, string[] names, SCRState[] states)
         {
             long result;
             if (windows)
@@ -165,11 +149,7 @@ namespace PCSC
                     readers[i] = new WindowsReaderState { reader = names[i], currentState = (int)states[i], atr = new byte[36] };
                 result = GetStatusChangeWindows(context, -1, readers, readers.Length) & 0xFFFFFFFFL;
                 for (int i = 0; i < names.Length && result == 0; i++)
-                {
                     states[i] = (SCRState)(readers[i].eventState & 0xFFFF);
-                    atrs[i] = new byte[Math.Min(readers[i].atrLength, 36)];
-                    Array.Copy(readers[i].atr, atrs[i], atrs[i].Length);
-                }
             }
             else
             {
@@ -178,11 +158,7 @@ namespace PCSC
                     readers[i] = new ReaderState { reader = names[i], currentState = (IntPtr)(int)states[i], atr = new byte[33] };
                 result = (long)GetStatusChange(context, (IntPtr)(-1), readers, (IntPtr)readers.Length) & 0xFFFFFFFFL;
                 for (int i = 0; i < names.Length && result == 0; i++)
-                {
                     states[i] = (SCRState)((long)readers[i].eventState & 0xFFFF);
-                    atrs[i] = new byte[Math.Min((int)readers[i].atrLength, 33)];
-                    Array.Copy(readers[i].atr, atrs[i], atrs[i].Length);
-                }
             }
             return result;
         }
@@ -190,15 +166,13 @@ namespace PCSC
         private void watch(string[] names, IntPtr context)
         {
             SCRState[] states = new SCRState[names.Length];
-            byte[][] atrs = new byte[names.Length][];
             bool[] present = new bool[names.Length];
             bool first = true;
             while (!cancelled)
             {
-                SCRState[] last = (SCRState[])states.Clone();
                 for (int i = 0; i < states.Length; i++)
                     states[i] &= ~SCRState.Changed;
-                long result = getStatusChange(context, names, states, atrs);
+                long result = getStatusChange(context, names, states);
                 if (cancelled || result == SCARD_E_CANCELLED)
                     break;
                 if (result == SCARD_E_TIMEOUT)
@@ -211,13 +185,11 @@ namespace PCSC
                 }
                 for (int i = 0; i < names.Length; i++)
                 {
-                    if (StatusChanged != null)
-                        StatusChanged(this, new StatusChangeEventArgs(names[i], last[i], states[i]));
                     bool now = (states[i] & SCRState.Present) != 0;
                     if (now && !present[i] && !first && CardInserted != null)
-                        CardInserted(this, new CardStatusEventArgs(names[i], states[i], atrs[i]));
+                        CardInserted(this, new CardStatusEventArgs(names[i]));
                     if (!now && present[i] && CardRemoved != null)
-                        CardRemoved(this, new CardStatusEventArgs(names[i], states[i], atrs[i]));
+                        CardRemoved(this, new CardStatusEventArgs(names[i]));
                     present[i] = now;
                 }
                 first = false;
@@ -236,11 +208,6 @@ namespace PCSC
             CancelContext(context);
             thread.Join();
             thread = null;
-        }
-
-        public void Dispose()
-        {
-            Cancel();
         }
     }
 }
