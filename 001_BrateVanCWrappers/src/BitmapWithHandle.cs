@@ -15,12 +15,12 @@ namespace BrateVan.CWrappers {
 		public BitmapWithHandle(System.IntPtr hBmp) {
 			this.bitmap = Image.FromHbitmap(hBmp);
 			this.hBmp = hBmp;
-			BitmapWithHandle.instances++;
+			System.Threading.Interlocked.Increment(ref BitmapWithHandle.instances);
 			System.Console.WriteLine("bmps: " + BitmapWithHandle.instances);
 		}
 
 		public BitmapWithHandle(System.Drawing.Bitmap bitmap) {
-			BitmapWithHandle.instances++;
+			System.Threading.Interlocked.Increment(ref BitmapWithHandle.instances);
 			this.bitmap = bitmap;
 			this.hBmp = System.IntPtr.Zero;
 		}
@@ -29,12 +29,12 @@ namespace BrateVan.CWrappers {
 			lock(this) {
 				if(this.hBmp != System.IntPtr.Zero)
 					KlingonWrapper.FreeHBmp(this.hBmp);
-				else if(this.bitmap != null) {
+				if(this.bitmap != null) {
 					this.bitmap.Dispose();
 					this.bitmap = null;
 				}
 				this.hBmp = System.IntPtr.Zero;
-				--BrateVan.CWrappers.BitmapWithHandle.instances;
+				System.Threading.Interlocked.Decrement(ref BrateVan.CWrappers.BitmapWithHandle.instances);
 			}
 		}
 	}

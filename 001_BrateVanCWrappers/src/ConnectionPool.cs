@@ -10,7 +10,10 @@ namespace BrateVan.CWrappers
             IntPtr con = GetConnectionPointer();
             if (con!=(IntPtr)0) {
                 if (sqlApi.ping(con) != 0)
+                {
+                    sqlApi.close(con);
                     con = GetConnection(sqlApi);
+                }
             }
             return con;
         }

@@ -209,6 +209,8 @@ namespace BrateVan.CWrappers
                     styleCount = 1;
                 
                 }
+                if (bgColor == null || bgColor.Length < 4)
+                    bgColor = new byte[] { 255, 255, 255, 255 };
                IntPtr hBmp;
                 fixed (byte* pin = &graphicsData[0], pinr = &stylesData[0])
                 {

@@ -32,7 +32,7 @@ namespace BrateVan.CWrappers
         public abstract string get_server_info(IntPtr connectionHandle);
         public abstract int ping(IntPtr connectionHandle);
         public abstract bool more_results(IntPtr connectionHandle);
-        public abstract uint insert_id(IntPtr connectionHandle);
+        public abstract ulong insert_id(IntPtr connectionHandle);
         public abstract bool autocommit(IntPtr connectionHandle, bool mode);
         public abstract bool commit(IntPtr connectionHandle);
         public abstract bool rollback(IntPtr connectionHandle);

@@ -162,7 +162,7 @@ namespace BrateVan.CWrappers
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
 		private static extern IntPtr
-		mysql_get_client_info(IntPtr connectionHandle);
+		mysql_get_client_info();
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
 		private static extern IntPtr
@@ -178,7 +178,7 @@ namespace BrateVan.CWrappers
 		mysql_more_results (IntPtr connectionHandle);	
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
-		private static extern uint
+		private static extern ulong
 		mysql_insert_id(IntPtr connectionHandle);
 
 		[DllImport ("libmysqld.dll", ExactSpelling=true, CharSet=CharSet.Ansi)] 
@@ -448,7 +448,7 @@ namespace BrateVan.CWrappers
          */
         public override String get_client_info(IntPtr connectionHandle)
         {
-            return Marshal.PtrToStringAnsi(MySqlAPIEmbedded.mysql_get_client_info(connectionHandle));
+            return Marshal.PtrToStringAnsi(MySqlAPIEmbedded.mysql_get_client_info());
         }
 
         /*
@@ -482,7 +482,7 @@ namespace BrateVan.CWrappers
          * the resulting AUTOINCREMENT/IDENTITY column value, returns 0 if last query was
          * not an INSERT or UPDATE on a table with an AUTOINCREMENT column
          */
-        public override uint insert_id(IntPtr connectionHandle)
+        public override ulong insert_id(IntPtr connectionHandle)
         {
             return MySqlAPIEmbedded.mysql_insert_id(connectionHandle);
         }

@@ -271,7 +271,7 @@ namespace BrateVan.CWrappers
             }
         }
 
-        public uint LastInsertedId()
+        public ulong LastInsertedId()
         {
             return api.insert_id(connection);
         }

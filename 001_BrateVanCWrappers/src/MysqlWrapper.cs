@@ -53,7 +53,7 @@ namespace BrateVan.CWrappers
 
         int ExecuteScalar(string command, string databaseName);
         T ExecuteScalar<T>(string sqlCommand, string databaseName) where T : IConvertible;
-        uint LastInsertedId();
+        ulong LastInsertedId();
 
         bool BeginTransaction();
         bool Commit();

@@ -19,7 +19,7 @@ namespace BrateVan.CWrappers {
 		public static unsafe extern int OGR_DS_GetLayerCount(void* hDS);
 
 		[DllImport("gdal13.dll", EntryPoint = "OGR_L_GetFeature", CharSet = CharSet.Ansi)]
-		public static unsafe extern void* OGR_L_GetFeature(void* hLayer, long nFeatureId);
+		public static unsafe extern void* OGR_L_GetFeature(void* hLayer, int nFeatureId);
 
 		[DllImport("gdal13.dll", EntryPoint = "OGR_F_Destroy", CharSet = CharSet.Ansi)]
 		public static unsafe extern void OGR_F_Destroy(void* hFeat);
@@ -136,7 +136,7 @@ namespace BrateVan.CWrappers {
 		public static unsafe extern double OGR_G_GetArea(void* hGeom);
 
 		[DllImport("gdal13.dll", EntryPoint = "OGR_F_GetFID", CharSet = CharSet.Ansi)]
-		public static unsafe extern long OGR_F_GetFID(void* hFeat);
+		public static unsafe extern int OGR_F_GetFID(void* hFeat);
 
 		[DllImport("gdal13.dll", EntryPoint = "OGR_F_GetFieldAsInteger", CharSet = CharSet.Ansi)]
 		public static unsafe extern int OGR_F_GetFieldAsInteger(void* hFeat, int i);

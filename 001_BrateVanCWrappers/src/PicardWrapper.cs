@@ -87,7 +87,9 @@ namespace BrateVan.CWrappers
 
 			try
 			{
-				graphHandle = PC_load_graph((char*)Marshal.StringToCoTaskMemAnsi(graphFileName), (int)graphMode);
+				IntPtr path = Marshal.StringToCoTaskMemAnsi(graphFileName);
+				graphHandle = PC_load_graph((char*)path, (int)graphMode);
+				Marshal.FreeCoTaskMem(path);
 
 				if (graphHandle == IntPtr.Zero)
 				{
@@ -116,6 +118,7 @@ namespace BrateVan.CWrappers
 			try
 			{
 				PC_graph_free(graphHandle);
+				graphHandle = IntPtr.Zero;
 				mutex.ReleaseMutex();
 				return new StatusInfoManaged(StatusInfoManaged.RESULT_OK);
 			}
@@ -134,7 +137,9 @@ namespace BrateVan.CWrappers
 			mutex.WaitOne();
 			try
 			{
-				int retval = PC_save_graph(graphHandle, (char*)Marshal.StringToCoTaskMemAnsi(graphFileName));
+				IntPtr path = Marshal.StringToCoTaskMemAnsi(graphFileName);
+				int retval = PC_save_graph(graphHandle, (char*)path);
+				Marshal.FreeCoTaskMem(path);
 
 				if (retval != 0)
 				{
@@ -425,7 +430,16 @@ namespace BrateVan.CWrappers
 			{
 				int indoor = 0;
 				if (ignoreDirections) indoor = 1;
-				int retval = PC_alg_astar(graphHandle, startId, endId, ref virtualCar, (int)optimizationType, coef, out pRouteItems, pLength, indoor);
+				int retval;
+				try
+				{
+					retval = PC_alg_astar(graphHandle, startId, endId, ref virtualCar, (int)optimizationType, coef, out pRouteItems, pLength, indoor);
+				}
+				catch (Exception e)
+				{
+					mutex.ReleaseMutex();
+					throw e;
+				}
 
 				if (retval < 0)
 				{
@@ -647,6 +661,7 @@ namespace BrateVan.CWrappers
 			}
 			finally
 			{
+				t.Dispose();
 				t = null;
 				mutex.ReleaseMutex();
 			}

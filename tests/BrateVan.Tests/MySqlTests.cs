@@ -18,7 +18,7 @@ namespace BrateVan.Tests
         mySql.executeNonQuery("CREATE TABLE towns (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(50), people BIGINT, area DOUBLE, shape BLOB)", "bratevan_c1");
         string name = mySql.getEscapeString("Brno's \"Žabovřesky\"");
         Assert.Equal(1, mySql.executeNonQuery("INSERT INTO towns (name, people, area, shape) VALUES ('" + name + "', 5000000000, 2.5, 0x0100000002000000FEFFFFFF)", "bratevan_c1"));
-        Assert.Equal(1u, mySql.LastInsertedId());
+        Assert.Equal(1UL, mySql.LastInsertedId());
         Assert.Equal(new[] { 1, 1 }, mySql.executeScript("INSERT INTO towns (name) VALUES ('Praha'); UPDATE towns SET area = 1 WHERE name = 'Praha'", "bratevan_c1"));
 
         Query query = mySql.executeQuery("SELECT id, name AS town, people, area, shape FROM towns ORDER BY id", "bratevan_c1");

@@ -34,7 +34,12 @@ namespace BrateVan.Tests
       Assert.Equal(new Size(40, 30), bitmap.bitmap.Size);
       Assert.Equal(Color.FromArgb(255, 10, 20, 30), bitmap.bitmap.GetPixel(39, 29));
       bitmap.Dispose();
+      Assert.Null(bitmap.bitmap);
       Assert.Equal(IntPtr.Zero, klingon.drawMapToBmp(null, 0, 1.0, 0, 30, 1, null, null, 0, KlingonWrapper.RENDER_DEFAULT, new byte[] { 255, 0, 0, 0 }));
+      // no background colour: the default, white
+      bitmap = new BitmapWithHandle(klingon.drawMapToBmp(null, 0, 1.0, 4, 3, 1, null, null, 0, KlingonWrapper.RENDER_DEFAULT, null));
+      Assert.Equal(Color.FromArgb(255, 255, 255, 255), bitmap.bitmap.GetPixel(3, 2));
+      bitmap.Dispose();
       klingon.finalize();
     }
 
