@@ -28,6 +28,7 @@ namespace BrateVan.Tests
       Assert.Same(counter, Singleton<Counter>.GetInstance());
 
       Assert.Equal("[Counter Count=7;  Name=null;  ]", ObjectUtility.ToString(counter));
+      Assert.Equal("[String Length=2;  ]", ObjectUtility.ToString("ab"));
       Assert.Equal("outer" + Environment.NewLine + "inner" + Environment.NewLine,
         ExceptionUtility.GetFullMessage(new Exception("outer", new Exception("inner"))));
 
@@ -79,16 +80,16 @@ namespace BrateVan.Tests
           int read = 0;
           while (read < 4) read += stream.Read(buffer, read, 4 - read);
           received = Encoding.ASCII.GetString(buffer);
-          byte[] reply = Encoding.ASCII.GetBytes(new string('r', 100) + "pong\0");
+          byte[] reply = Encoding.UTF8.GetBytes(new string('r', 79) + "\u00e9pong\0"); // é: bytes 80 and 81
           stream.Write(reply, 0, reply.Length);
         }
       });
       server.Start();
-      string answer = TcpCommunication.Request("ping", "127.0.0.1", port, Encoding.ASCII);
+      string answer = TcpCommunication.Request("ping", "127.0.0.1", port, Encoding.UTF8);
       server.Join();
       listener.Stop();
       Assert.Equal("ping", received);
-      Assert.Equal(new string('r', 100) + "pong\0", answer);
+      Assert.Equal(new string('r', 79) + "\u00e9pong\0", answer);
     }
 
     [Fact]

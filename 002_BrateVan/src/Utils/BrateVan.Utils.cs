@@ -133,6 +133,7 @@ namespace BrateVan.Utils
       Type t = Object.GetType();
       StringBuilder sb = new StringBuilder("["+t.Name);
       foreach (System.Reflection.PropertyInfo pinfo in t.GetProperties()) {
+        if (pinfo.GetIndexParameters().Length > 0) continue; // indexers have no value of their own
         Object value = pinfo.GetValue(Object, null);
         string sValue = "null";
         if (value!=null) {
@@ -207,11 +208,13 @@ namespace BrateVan.Utils
           //
 					int readLength = 0;
 					returnStr = string.Empty;
+          Decoder decoder = encoding.GetDecoder(); // keeps a character split between two reads
           while(stream.CanRead) {
             try {
               byte[] myReadBuffer = new byte[bufferSize];
               readLength = stream.Read(myReadBuffer, 0, bufferSize);
-              returnStr += encoding.GetString(myReadBuffer, 0, readLength);
+              char[] chars = new char[encoding.GetMaxCharCount(bufferSize)];
+              returnStr += new string(chars, 0, decoder.GetChars(myReadBuffer, 0, readLength, chars, 0));
               
               //end of stream
 							if (readLength <= 0) break;

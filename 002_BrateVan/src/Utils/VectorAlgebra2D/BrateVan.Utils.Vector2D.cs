@@ -79,6 +79,8 @@ namespace BrateVan.Utils.VectorAlgebra2D
     /// </summary>
     /// <remarks>angle between is correct only for unit vectors (and angles), for others use cuboid vectors.[if angle is ~90 between two unit vectors, between cuboid vectors it will be ~-90]</remarks>
     public static double GetAngle(Vector2D v1, Vector2D v2) {
+      v1 = new Vector2D(v1.x, v1.y); // the caller's vectors stay as they are
+      v2 = new Vector2D(v2.x, v2.y);
       v1.normalize();
       v2.normalize();
 
