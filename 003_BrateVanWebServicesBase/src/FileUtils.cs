@@ -16,47 +16,49 @@ namespace BrateVan.WebServicesBase
             )
         {
             WebRequest request = WebRequest.Create(urlAddress);
-            WebResponse response = request.GetResponse();
-
-            HttpWebResponse httpWebResponse = response as HttpWebResponse;
-            string extension = string.Empty;
-            if ( httpWebResponse != null )
+            using ( WebResponse response = request.GetResponse() )
             {
-                if ( httpWebResponse.StatusCode != HttpStatusCode.OK )
-                {
-                    throw new Exception(
-                        string.Format("Sorry, only 200 HTTP status code is accepted. ({0}: {1})", 
-                        httpWebResponse.StatusCode, ( httpWebResponse ).StatusDescription ));
-                }
 
-                foreach ( string mime in validContentTypes.Keys )
+                HttpWebResponse httpWebResponse = response as HttpWebResponse;
+                string extension = string.Empty;
+                if ( httpWebResponse != null )
                 {
-                    if ( response.ContentType.Equals(mime, StringComparison.InvariantCultureIgnoreCase ))
+                    if ( httpWebResponse.StatusCode != HttpStatusCode.OK )
                     {
-                        extension = validContentTypes[mime];
-                        break;
+                        throw new Exception(
+                            string.Format("Sorry, only 200 HTTP status code is accepted. ({0}: {1})", 
+                            httpWebResponse.StatusCode, ( httpWebResponse ).StatusDescription ));
                     }
+
+                    foreach ( string mime in validContentTypes.Keys )
+                    {
+                        if ( response.ContentType.Split(';')[0].Trim().Equals(mime, StringComparison.InvariantCultureIgnoreCase ))
+                        {
+                            extension = validContentTypes[mime];
+                            break;
+                        }
+                    }
+                    if ( string.IsNullOrEmpty(extension) )
+                    {
+                        throw new Exception(string.Format("Sorry, your MIME type is incorrect ({0})", response.ContentType));
+                    }
+
                 }
-                if ( string.IsNullOrEmpty(extension) )
+                else
                 {
-                    throw new Exception(string.Format("Sorry, your MIME type is incorrect ({0})", response.ContentType));
+                    extension = Path.GetExtension( response.ResponseUri.AbsolutePath );
                 }
 
-            }
-            else
-            {
-                extension = Path.GetExtension( response.ResponseUri.AbsolutePath );
-            }
+                string originalFileName = Path.GetFileNameWithoutExtension(response.ResponseUri.AbsolutePath) + extension;
+                string fileName = GenerateFileName( clientId, archiveFolder, originalFileName );
 
-            string originalFileName = Path.GetFileNameWithoutExtension(response.ResponseUri.AbsolutePath) + extension;
-            string fileName = GenerateFileName( clientId, archiveFolder, originalFileName );
+                using ( FileStream fileStream = new FileStream( fileName, FileMode.Create ) )
+                {
+                    ReadWriteStream( response.GetResponseStream(), fileStream );
+                }
 
-            using ( FileStream fileStream = new FileStream( fileName, FileMode.Create ) )
-            {
-                ReadWriteStream( response.GetResponseStream(), fileStream );
+                return fileName;
             }
-
-            return fileName;
         }
 
         public static string SaveFile(

@@ -142,6 +142,9 @@ namespace BrateVan.WebServicesBase
                         {
                             foreach (string item in files)
                             {
+                                string name = Path.GetFileName(item); // only the log files written here
+                                if (!name.StartsWith(ERRORLOG_FILENAME + "-") && !name.StartsWith(INFOLOG_FILENAME + "-") && !name.StartsWith(WARNING_FILENAME + "-"))
+                                    continue;
                                 DateTime modify = File.GetLastWriteTime(item);
                                 if ((DateTime.Now - modify).TotalDays >= daysOld)
                                 {
@@ -453,7 +456,7 @@ namespace BrateVan.WebServicesBase
             if (atlasName != null)
                 result += "\t" + atlasName;
             else
-                result += "\t\t"; // in case of missing atlasName
+                result += "\t"; // in case of missing atlasName
 
             if (optionalParameters != null && optionalParameters.Length > 0)
             {

@@ -66,7 +66,8 @@ namespace BrateVan.WebServicesBase
 
         public LogManager()
         {
-            requests = new ArrayList();
+            if (requests == null)
+                requests = new ArrayList();
         }
 
         public static void addRequest(LogRequest request)
@@ -191,7 +192,10 @@ namespace BrateVan.WebServicesBase
                     return -1;
 
                 if (!dataAccess.mySql.readNextRow(ref query))
+                {
+                    dataAccess.mySql.freeResultSet(query);
                     return -1;
+                }
 
                 int callsCount = dataAccess.mySql.readInt(0, query);
                 dataAccess.mySql.freeResultSet(query);

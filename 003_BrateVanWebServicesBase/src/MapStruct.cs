@@ -583,7 +583,7 @@ namespace BrateVan.WebServicesBase
         public T[] GetArray<T>(string key)
         {
             List<T> array = new List<T>();
-            foreach(NameValue parameter in this.parameters)
+            foreach(NameValue parameter in this.parameters ?? new NameValue[0])
                 if((string.Compare(parameter.Name, key, true) == 0) && (parameter.Value != null) && (parameter.Value.GetType() == typeof(T)))
                 {
                     T value = (T)parameter.Value;

@@ -137,6 +137,7 @@ namespace BrateVan.WebServicesBase
 
 								rs.coordType = CoordTypeEnum.INTERNAL;
 								rs.pageSize = (uint)geoFinder.getPageSize();
+								rs.pageIndex = pageIndex;
 								rs.layerId = sublayer.layerId;
 								rs.subLayerId = sublayer.subLayerId;
 								rs.tableName = tableName;

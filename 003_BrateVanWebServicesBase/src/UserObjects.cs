@@ -135,7 +135,7 @@ namespace BrateVan.WebServicesBase
                 style.color = userLine.color;
 
             }
-            catch
+            catch (System.Exception e) when (!(e is System.ArgumentOutOfRangeException)) // out of range: a bad request, answered by convertToAbstractEntity
             {
                 line = null;
                 style = null;
@@ -190,7 +190,7 @@ namespace BrateVan.WebServicesBase
                 style.color = userPoly.color;
 
             }
-            catch
+            catch (System.Exception e) when (!(e is System.ArgumentOutOfRangeException)) // out of range: a bad request, answered by convertToAbstractEntity
             {
                 poly = null;
                 style = null;
@@ -247,7 +247,7 @@ namespace BrateVan.WebServicesBase
                 style.textColor         = userText.fontColor;
 
             }
-            catch
+            catch (System.Exception e) when (!(e is System.ArgumentOutOfRangeException)) // out of range: a bad request, answered by convertToAbstractEntity
             {
                 text = null;
                 style = null;
@@ -292,7 +292,7 @@ namespace BrateVan.WebServicesBase
                 style.width             = userBitmap.width;
                 style.bitmapData        = userBitmap.binaryData;
             }
-            catch
+            catch (System.Exception e) when (!(e is System.ArgumentOutOfRangeException)) // out of range: a bad request, answered by convertToAbstractEntity
             {
                 bitmap = null;
                 style = null;

@@ -38,8 +38,12 @@ namespace BrateVan.Tests
       string old = Path.Combine(Log.folder, "InfoLog-2000-01-01.txt");
       File.WriteAllText(old, "old");
       File.SetLastWriteTime(old, DateTime.Now.AddDays(-3));
+      string other = Path.Combine(Log.folder, "notes.txt");
+      File.WriteAllText(other, "not a log");
+      File.SetLastWriteTime(other, DateTime.Now.AddDays(-3));
       Log.RemoveOldFiles(2);
       Assert.False(File.Exists(old));
+      Assert.True(File.Exists(other));
       Assert.Contains("logs optimized", File.ReadAllText(Today("InfoLog")));
     }
 
@@ -54,6 +58,7 @@ namespace BrateVan.Tests
         Log.writeInfo("getMap", "alice", "127.0.0.1", "testatlas", 200, null, 15, new[] { new NameValue("zoom", 3), new NameValue("filter", null) });
         Log.writeInfo("getMap", "alice", "127.0.0.1", "testatlas", 400, "bad", 2, null);
         Log.writeInfo("search", "bob", "127.0.0.1", null, 200, null, 7, new[] { new NameValue("phrase", "") });
+        new LogManager(); // another manager keeps the queued requests
         manager.flushRequests();
 
         DataManager.DataManager dataManager = new DataManager.DataManager(dataAccess.mySql);
@@ -248,7 +253,7 @@ namespace BrateVan.Tests
       listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
       listener.Start();
       Thread server = new Thread(() => {
-        for (int i = 0; i < 2; i++) {
+        for (int i = 0; i < 4; i++) {
           HttpListenerContext context = listener.GetContext();
           context.Response.ContentType = context.Request.Url.AbsolutePath.EndsWith(".png") ? "image/png" : "text/html";
           byte[] body = { 137, 80, 78, 71 };
@@ -260,7 +265,9 @@ namespace BrateVan.Tests
       string archive = TestSettings.NewFolder();
       NameValueCollection types = new NameValueCollection { { "image/png", ".png" } };
       string file = FileUtils.DownloadFile("client", "http://127.0.0.1:" + port + "/maps/tile.png", archive, types);
-      Exception wrongType = Assert.Throws<Exception>(() => FileUtils.DownloadFile("client", "http://127.0.0.1:" + port + "/page", archive, types));
+      Exception wrongType = null;
+      for (int i = 0; i < 3; i++) // a refused download gives its connection back, so the next one goes through
+        wrongType = Assert.Throws<Exception>(() => FileUtils.DownloadFile("client", "http://127.0.0.1:" + port + "/page", archive, types));
       server.Join();
       listener.Stop();
       Assert.Equal(archive, Path.GetDirectoryName(file));
