@@ -144,7 +144,7 @@ namespace BraroRio
             if (WinSCard.Result(WinSCard.SCardReconnect((IntPtr)CardHandle, (IntPtr)WinSCard.SCARD_SHARE_SHARED,
                 (IntPtr)(WinSCard.SCARD_PROTOCOL_T0 | WinSCard.SCARD_PROTOCOL_T1), (IntPtr)WinSCard.SCARD_RESET_CARD, ref protocol)) != 0)
             {
-                CardHandle = 0;
+                closeCard();
                 return openCard();
             }
             setProtocol(protocol);

@@ -299,6 +299,7 @@ namespace BraroRio
                 Add2ErrLog(ex);
                 Add2Console("There is problem with SCardMgr.dll.", true);
                 Add2Log("There is problem with SCardMgr.dll.", true);
+                listOfReaders = new List<SCardmgr>();
                 return; // Close or exit from the application is not good solution, because the user might starts CardReader without device.
             }
 
@@ -1247,6 +1248,7 @@ namespace BraroRio
                     Add2ErrLog(ex);
                     Add2Console(string.Format("ERROR: {0}", ex.Message), true);
                     Add2Log(string.Format("ERROR: {0}", ex.Message), true);
+                    return false;
                 }
 
                 Add2Console("ERROR_CODE: " + response.error_code, WRITING_DEBUG);

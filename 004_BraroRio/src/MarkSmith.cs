@@ -122,6 +122,13 @@ namespace BraroRio
                         return 0;
                     }
                 }
+                if (ADPU[1] == 0xD6)
+                {
+                    Answer = tmpReader.SCardTx(ADPU, Convert.ToUInt32(AdpuLength - 1)); //len without Le, T=0 answers 61 xx
+                    AnswerLength = Answer.Length;
+                    if (AnswerLength != 2)
+                        return 0;
+                }
                 Log.writeInfo(String.Format("TCardReader_Read - reader \"{0}\" - protocol difference (Dtco = T1,  Cardreader = T0) AnswerLength !=2, ADPU 0x00C00000 is transmited to card", tmpReader.ReaderName));                
                 ADPU = new Byte[5] { 0x00, 0xC0, 0x00, 0x00, 0x00 };
                 ADPU[4] = Answer[1];

@@ -29,6 +29,7 @@ namespace BraroRio
         {
             e.Cancel = true;
             this.Visibility = Visibility.Collapsed;
+            if (MainForm != null) MainForm.IsEnabled = true;
         }
         public void Show(string text, MainWindow mainwindow)
         {

@@ -52,6 +52,7 @@ namespace BrateVan.Tests
       long expires = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds + 3600;
       string token = Base64Url("{\"alg\":\"none\",\"typ\":\"JWT\"}") + "." + Base64Url("{\"exp\":" + expires + ",\"rol\":[{\"Oid\":\"7\",\"Rol\":\"admin\"}]}") + ".";
       List<string> seen = new List<string>();
+      byte[] tacho = { 0xFF, 0x00, 0x80, 0x41 };
       using (TestHttpServer server = new TestHttpServer((context, body) => {
         string path = context.Request.Url.PathAndQuery;
         seen.Add(context.Request.HttpMethod + " " + path + " " + context.Request.Headers["x-ui-oid"] + " " + body);
@@ -60,11 +61,12 @@ namespace BrateVan.Tests
         if (path == "/driveridapi/driver-ids/tacho/register") return "{\"id\":42,\"tacho_card_id\":\"CARD1\"}";
         if (path == "/device/devices/outbound/listen/42") return "{\"response\":[{\"ns\":\"tm8.tacho.apdu\",\"uid\":\"u1\",\"listener_id\":\"42\",\"payload\":\"00A4\"}]}";
         if (path == "/device/devices/dev1/outbound/send") return "{}";
+        if (path == "/devices/5/tacho/download") { context.Response.OutputStream.Write(tacho, 0, tacho.Length); return ""; }
         context.Response.StatusCode = 404;
         return "{}";
       })) {
         WS.URL_INSIGHT = server.Url;
-        Assert.Equal(string.Empty, InsightApi.Login("driver@example", "secret"));
+        Assert.Equal(string.Empty, InsightApi.Login("driver@example", "s\u00e9\"cret"));
         Assert.False(InsightApi.IsSessionExpired());
         Assert.Equal(new List<int> { 7 }, InsightApi.GetOidListFromJWT());
 
@@ -78,9 +80,20 @@ namespace BrateVan.Tests
         Assert.Equal("tm8.tacho.apdu", messages.Single().ns);
         Assert.Null(InsightApi.SendMessage(7, new UserMessage { device_id = "dev1", ns = "tm8.tacho.apdu", payload = "9000" }));
 
+        string tachoFile = Path.Combine(TestSettings.NewFolder(), "card.ddd");
+        Assert.Null(InsightApi.DownloadFile(7, 5, new UserMessage { payload = "{\"file\":\"f1\"}" }, tachoFile));
+        Assert.Equal(tacho, File.ReadAllBytes(tachoFile));
+        using (var download = InsightApi.Download(7, 5, "{\"file\":\"f1\"}"))
+        using (MemoryStream content = new MemoryStream()) {
+          download.GetResponseStream().CopyTo(content);
+          Assert.Equal(tacho, content.ToArray());
+        }
+
         ErrorResponse missing = InsightApi.GetMessage(99, 7, ref messages);
         Assert.Equal(404, missing.StatusCode);
       }
+      Assert.Contains("POST /authentication/token?jwt  {\"username\":\"driver@example\",\"password\":\"s\u00e9\\\"cret\"}", seen);
+      Assert.Contains("POST /devices/5/tacho/download 7 {\"file\":\"f1\"}", seen);
       Assert.Contains("POST /driveridapi/driver-ids/tacho/register 7 {\"tacho_card_id\":\"CARD1\",\"atr\":\"3B9F\",\"client_id\":\"reader 1\"}", seen);
       Assert.Contains("POST /device/devices/dev1/outbound/send 7 {\"ns\":\"tm8.tacho.apdu\",\"msg_payload\":\"9000\"}", seen);
     }

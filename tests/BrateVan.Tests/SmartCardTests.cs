@@ -56,6 +56,7 @@ namespace BrateVan.Tests
               lock (Apdus) Apdus.Add(BitConverter.ToString(message));
               if (message[1] == 0xA4) answer = SelectAnswer;
               else if (message[1] == 0xB0) answer = new byte[] { 1, 2, 3, 4, 0x90, 0x00 };
+              else if (message[1] == 0xD6) answer = new byte[] { 0x61, 0x0A };
               else answer = new byte[] { 0x6D, 0x00 };
             }
             if (answer != null) {
@@ -102,6 +103,11 @@ namespace BrateVan.Tests
         Assert.Equal(new byte[] { 0x6D, 0x00 }, answer);
         Assert.Equal(2, answerLength);
         Assert.Contains("00-84-00-00-08", card.Apdus);
+        // update secure messaging of a T=1 tachograph, on this T=0 card: sent without its Le, then its answer fetched
+        byte[] update = { 0x0C, 0xD6, 0x00, 0x00, 0x0A, 0x81, 0x02, 0xAA, 0xBB, 0x8E, 0x04, 0x11, 0x22, 0x33, 0x44, 0x00 };
+        Assert.Equal(0, MarkSmith.TCardReader_Read(reader, update, update.Length, ref answer, ref answerLength));
+        Assert.Contains("0C-D6-00-00-0A-81-02-AA-BB-8E-04-11-22-33-44", card.Apdus);
+        Assert.Contains("00-C0-00-00-0A", card.Apdus);
         Assert.True(reader.closeCard());
         Assert.Equal(0, reader.CardHandle);
         // closed after an unlock, the card in the reader still answers

@@ -66,16 +66,16 @@ namespace BraroRio.Utility
         {
             Token response;
             var postTo = UrlCombine(WS.URL_INSIGHT, @"/authentication/token?jwt");
-            var parameters = "{" + string.Format(@"""username"":""{0}"",""password"":""{1}""", email, password) + "}";
+            var parameters = new JavaScriptSerializer().Serialize(new Dictionary<string, string> { { "username", email }, { "password", password } });
 
             var request = (HttpWebRequest)WebRequest.Create(postTo);
             request.Method = "POST";
             request.ContentType = "application/json";
-            request.ContentLength = parameters.Length;
+            request.ContentLength = Encoding.UTF8.GetByteCount(parameters);
 
             try
             {
-                using (var writer = new StreamWriter(request.GetRequestStream(), Encoding.ASCII))
+                using (var writer = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false)))
                 {
                     writer.Write(parameters);
                 }
@@ -184,20 +184,20 @@ namespace BraroRio.Utility
             ErrorResponse response;
             string strValue = string.Empty;
 
-            var payload = DecodeJWT();
-
-            var serializer = new JavaScriptSerializer();
-            var jroles = serializer.Deserialize<List<JwtRol>>(payload.Payload["rol"].ToString());
-
-            var request = (HttpWebRequest)WebRequest.Create(postTo);
-            request.Method = "GET";
-            request.ContentType = "application/json";
-            request.PreAuthenticate = true;
-            request.Headers.Add("Authorization", "Bearer " + _accessToken);
-            if (jroles.Count > 0) request.Headers.Add("x-ui-oid", jroles[0].Oid);
-
             try
             {
+                var payload = DecodeJWT();
+
+                var serializer = new JavaScriptSerializer();
+                var jroles = serializer.Deserialize<List<JwtRol>>(payload.Payload["rol"].ToString());
+
+                var request = (HttpWebRequest)WebRequest.Create(postTo);
+                request.Method = "GET";
+                request.ContentType = "application/json";
+                request.PreAuthenticate = true;
+                request.Headers.Add("Authorization", "Bearer " + _accessToken);
+                if (jroles.Count > 0) request.Headers.Add("x-ui-oid", jroles[0].Oid);
+
                 using (var response2 = request.GetResponse())
                 {
                     using (var reader = new StreamReader(response2.GetResponseStream(), Encoding.UTF8))
@@ -608,9 +608,10 @@ namespace BraroRio.Utility
 
                 using (var reader = new StreamReader(request.GetResponse().GetResponseStream() ?? Stream.Null))
                 {
-                    var reply = reader.ReadToEnd();
-
-                    File.WriteAllText(fileName, reply);
+                    using (var file = File.Create(fileName))
+                    {
+                        reader.BaseStream.CopyTo(file); // the file as it came, byte for byte
+                    }
                 }
 
                 return null;
@@ -647,7 +648,7 @@ namespace BraroRio.Utility
             var postTo = UrlCombine(WS.URL_INSIGHT, string.Format(@"/devices/{0}/tacho/download", id));
 
             var request = (HttpWebRequest)WebRequest.Create(postTo);
-            request.Method = "GET";
+            request.Method = "POST";
             request.ContentType = "application/json";
             request.PreAuthenticate = true;
             request.Headers.Add("Authorization", "Bearer " + _accessToken);
