@@ -91,7 +91,7 @@ namespace BrateVan.Utils
     public int miliseconds {
       get {
         DateTime now = DateTime.Now;
-        return (int)((now.Ticks - startTime.Ticks)/10000);
+        return (int)((now.Ticks - startTime.Ticks)/TimeSpan.TicksPerMillisecond);
       }
     }
 
