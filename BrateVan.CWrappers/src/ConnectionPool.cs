@@ -8,7 +8,7 @@ namespace BrateVan.CWrappers
         private static Stack pool = new Stack();
         public static IntPtr GetConnection(MySqlAPI sqlApi){
             IntPtr con = GetConnectionPointer();
-            if (con!=(IntPtr)0) {
+            if (con!=IntPtr.Zero) {
                 if (sqlApi.ping(con) != 0)
                 {
                     sqlApi.close(con);
@@ -20,7 +20,7 @@ namespace BrateVan.CWrappers
 
         private static IntPtr GetConnectionPointer()
         {
-            IntPtr returnValue = (IntPtr)0;
+            IntPtr returnValue = IntPtr.Zero;
             lock (pool.SyncRoot){
 
                 if (pool.Count != 0){

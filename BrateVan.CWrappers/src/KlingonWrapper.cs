@@ -71,7 +71,7 @@ namespace BrateVan.CWrappers
 
         public KlingonWrapper()
         {
-            StatusInfo ret = KlingonBorn();
+            KlingonBorn();
             renderMode = KlingonWrapper.RENDER_DEFAULT;
         }
 
@@ -100,7 +100,7 @@ namespace BrateVan.CWrappers
                 {
                     
                     StatusInfoManaged setColor =   new StatusInfoManaged(SetBGColor(bgColor[1],bgColor[2],bgColor[3]));
-                    if (setColor.error != 200)
+                    if (setColor.error != ResultInfo.RESULT_OK)
                         throw new Exception(setColor.description);
                 }
                 fixed (byte* pin = &graphicsData[0], pinr = &stylesData[0])
@@ -162,7 +162,7 @@ namespace BrateVan.CWrappers
                 {
 
                     StatusInfoManaged setColor = new StatusInfoManaged(SetBGColor(bgColor[1], bgColor[2], bgColor[3]));
-                    if (setColor.error != 200)
+                    if (setColor.error != ResultInfo.RESULT_OK)
                         throw new Exception(setColor.description);
                 }
                     
@@ -215,10 +215,10 @@ namespace BrateVan.CWrappers
                 fixed (byte* pin = &graphicsData[0], pinr = &stylesData[0])
                 {
                     StatusInfoManaged retVal = new StatusInfoManaged(DrawMapToBmp(pin, pixelRatio, entityCount, pinr, (Int32)styleCount, xSize, ySize, out hBmp, in_ptr, pAbort, bgColor[1],bgColor[2],bgColor[3],renderMode));
-                    if (retVal.error != 200 && retVal.error != 205)
+                    if (retVal.error != ResultInfo.RESULT_OK && retVal.error != 205)
                     {
                         Console.WriteLine(retVal.description);
-                        return (IntPtr)0;
+                        return IntPtr.Zero;
                     }
                 }
                 return hBmp;
@@ -315,7 +315,7 @@ namespace BrateVan.CWrappers
 #endregion
         public void finalize()
         {
-            StatusInfo ret = KlingonKill();
+            KlingonKill();
            
         }
 

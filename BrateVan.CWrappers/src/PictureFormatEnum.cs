@@ -4,7 +4,7 @@ namespace BrateVan.CWrappers
     {
         JPEG = 500,
         JPG2000 = 101,
-        GIF = (500+100),
+        GIF = 600,
         BMP = 300,
         PNG = 200,
         ICO = 400

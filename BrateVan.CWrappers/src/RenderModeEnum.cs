@@ -3,8 +3,8 @@ namespace BrateVan.CWrappers
     public enum RenderModeEnum
     {
         FASTEST = 1,
-        FAST = FASTEST * 2,
-        BEST_QUALITY = FASTEST * 4-1,
-        QUALITY = FASTEST * 4
+        FAST = 2,
+        BEST_QUALITY = 3,
+        QUALITY = 4
     }
 }

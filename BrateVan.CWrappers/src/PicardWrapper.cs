@@ -418,7 +418,7 @@ namespace BrateVan.CWrappers
 			mutex.WaitOne();
 			routeItems = null;
 			length = 0;
-			void* pRouteItems = (void*)0;
+			void* pRouteItems = null;
 
 			if (graphHandle == IntPtr.Zero)
 			{
@@ -485,7 +485,7 @@ namespace BrateVan.CWrappers
 
 			int indoor = 0;
 			if (ignoreDirections) indoor = 1;
-			void* pRouteItems = (void*)0;
+			void* pRouteItems = null;
 
 			int retval;
 			try
@@ -647,7 +647,7 @@ namespace BrateVan.CWrappers
 
 			try
 			{
-				int status = PC_merge_graphs(sourceFileNameA, sourceFileNameB, destFileName, pMessage);
+				PC_merge_graphs(sourceFileNameA, sourceFileNameB, destFileName, pMessage);
 				StatusInfoManaged st = new StatusInfoManaged(PC_get_status());
 				if (st.error != StatusInfoManaged.RESULT_OK)
 				{
