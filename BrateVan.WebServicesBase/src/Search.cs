@@ -31,13 +31,13 @@ namespace BrateVan.WebServicesBase
 		{
 			if (coordType == CoordTypeEnum.SCREEN)
 			{
-				return new WebMethodResult(400, "You can not use SCREEN coordinates for this method", -1);
+				return new WebMethodResult(ResultInfo.RESULT_BAD_REQUEST, "You can not use SCREEN coordinates for this method", -1);
 			}
 
 			Atlas atlas;
 			if (!main.getAtlasById(atlasName, out atlas))
 			{
-				return new WebMethodResult(400, "Specified atlas was not found", -1);
+				return new WebMethodResult(ResultInfo.RESULT_BAD_REQUEST, "Specified atlas was not found", -1);
 			}
 
 			if (coordType == CoordTypeEnum.PHI_LAMBDA)
@@ -48,11 +48,11 @@ namespace BrateVan.WebServicesBase
 			AbstractEntity entity = main.dataAccess.getEntityById(atlas, sublayerId, id);
 			if (entity == null)
 			{
-				return new WebMethodResult(400, "Specified entity was not found", -1);
+				return new WebMethodResult(ResultInfo.RESULT_BAD_REQUEST, "Specified entity was not found", -1);
 			}
-			if (entity.entityId != 1)
+			if (entity.entityId != AbstractEntity.POLYGON)
 			{
-				return new WebMethodResult(400, "Entity type is not PolygonEntity", -1);
+				return new WebMethodResult(ResultInfo.RESULT_BAD_REQUEST, "Entity type is not PolygonEntity", -1);
 			}
 
 			PolygonEntity p = (PolygonEntity)entity;
@@ -81,14 +81,14 @@ namespace BrateVan.WebServicesBase
 			Atlas atlas;
 			if (tableNames == null || tableNames.Length < 1)
 			{
-				return new WebMethodResult(400, "Not specified table or tables to search.", -1);
+				return new WebMethodResult(ResultInfo.RESULT_BAD_REQUEST, "Not specified table or tables to search.", -1);
 			}
 
 			maxRecordCount = Math.Max(-1, maxRecordCount);
 			pageSize = Math.Max(1, pageSize);
 			if (!main.getAtlasById(atlasName, out atlas))
 			{
-				return new WebMethodResult(400, "Specified atlas was not found", -1);
+				return new WebMethodResult(ResultInfo.RESULT_BAD_REQUEST, "Specified atlas was not found", -1);
 			}
 
 			ArrayList resultsetList = new ArrayList();
@@ -231,7 +231,7 @@ namespace BrateVan.WebServicesBase
 					}
 					catch (Exception ex)
 					{
-						return new WebMethodResult(500, ex.Message, -1);
+						return new WebMethodResult(ResultInfo.RESULT_INTERNAL_ERROR, ex.Message, -1);
 					}
 				}
 			}
@@ -243,7 +243,7 @@ namespace BrateVan.WebServicesBase
 		{
 			if (tableNames == null || tableNames.Length < 1)
 			{
-				return new WebMethodResult(400, "Not specified table or tables to search.", -1);
+				return new WebMethodResult(ResultInfo.RESULT_BAD_REQUEST, "Not specified table or tables to search.", -1);
 			}
 
 			if (fulltextQuery == null || fulltextQuery.Length < 1)
@@ -310,7 +310,7 @@ namespace BrateVan.WebServicesBase
 				catch (Exception ex)
 				{
 					Log.writeError(ex);
-					return new WebMethodResult(500, ex.Message, -1);
+					return new WebMethodResult(ResultInfo.RESULT_INTERNAL_ERROR, ex.Message, -1);
 				}
 			}
 
@@ -478,7 +478,7 @@ namespace BrateVan.WebServicesBase
 			Query q = addressFinder.getPage((int)pageIndex);
 			if (!q.succes)
 			{
-				return new WebMethodResult(500, q.errorDescription, -1);
+				return new WebMethodResult(ResultInfo.RESULT_INTERNAL_ERROR, q.errorDescription, -1);
 			}
 
 			ResultsetStruct resultsetStruct = new ResultsetStruct();
@@ -590,12 +590,12 @@ namespace BrateVan.WebServicesBase
 			SubLayerResult sl = main.dataAccess.getSubLayerById(sublayerId, atlas);
 			if (sl.resultCode != ResultInfo.RESULT_OK || sl.subLayer.layerId != layerId)
 			{
-				return new WebMethodResult(400, "Sublayer not found", -1);
+				return new WebMethodResult(ResultInfo.RESULT_BAD_REQUEST, "Sublayer not found", -1);
 			}
 
 			if (layerId != sl.subLayer.layerId)
 			{
-				return new WebMethodResult(400, "Sublayer is not in this layer", -1);
+				return new WebMethodResult(ResultInfo.RESULT_BAD_REQUEST, "Sublayer is not in this layer", -1);
 			}
 
 			ColumnStruct[] tableColumns;
@@ -605,7 +605,7 @@ namespace BrateVan.WebServicesBase
 
 			if (rs == null)
 			{
-				return new WebMethodResult(400, "No data table for this graphics entity", -1);
+				return new WebMethodResult(ResultInfo.RESULT_BAD_REQUEST, "No data table for this graphics entity", -1);
 			}
 
 			try

@@ -817,7 +817,7 @@ namespace BrateVan.WebServicesBase
             LineEntity line = new LineEntity();
             line.vectorCount = 1;
             line.vectors = new Vector[line.vectorCount];
-            line.vectors[0] = new Vector((ushort)0, userLine.vertices);
+            line.vectors[0] = new Vector(0, userLine.vertices);
             line.setDataLength();
             line.setMBRFromData();
             return line;

@@ -27,7 +27,7 @@ namespace BrateVan.WebServicesBase
                     {
                         throw new Exception(
                             string.Format("Sorry, only 200 HTTP status code is accepted. ({0}: {1})", 
-                            httpWebResponse.StatusCode, ( httpWebResponse ).StatusDescription ));
+                            httpWebResponse.StatusCode, httpWebResponse.StatusDescription ));
                     }
 
                     foreach ( string mime in validContentTypes.Keys )

@@ -137,7 +137,7 @@ namespace BrateVan.WebServicesBase
 							if (bindingsOld != null && bindingsOld.Length > 0)
 							{
 								SubLayerResult sr = main.dataAccess.getSubLayerByTableName(bindingsOld[0].tableName1, originalAtlas);
-								if (sr.resultCode == 200)
+								if (sr.resultCode == ResultInfo.RESULT_OK)
 								{
 									int[] entities = main.dataManager.getEntitiesIdByDataTableId(originalAtlas, table, sr.subLayer.tableName, rowStruct.recordId);
 									if (entities != null && entities.Length > 0)

@@ -100,16 +100,16 @@ namespace BrateVan.WebServicesBase
             {
                 switch (e.ErrorCode)
                 {
-                    case 1451:
-                    case 1452:
+                    case ErrorCodes.ER_ROW_IS_REFERENCED_2:
+                    case ErrorCodes.ER_NO_REFERENCED_ROW_2:
                         obj = "Sorry, cannot update or delete your record\n due to dependence on other records !";
                         httpResultCode = 202;
                         break;
-                    case 1040:
+                    case ErrorCodes.ER_CON_COUNT_ERROR:
                         // такой ошибки сейчас не должно быть, - но недавно была, - значит какой-то процесс не позакрывал соединения к БД
                         // трэп, превращается в 500 ошибку
                         return new WebMethodResult(callingProcedure, e, stopwatch.ElapsedMilliseconds);
-                    case 501:          // ResultInfo-origin exception
+                    case ErrorCodes.ER_INVALID_QUERY:          // ResultInfo-origin exception
                         obj = e.Message;
                         httpResultCode = (int) e.ErrorCode;
                         break;

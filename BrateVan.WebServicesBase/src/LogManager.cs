@@ -182,7 +182,7 @@ namespace BrateVan.WebServicesBase
             try
             {
                 mutex.WaitOne();
-                String tableName = LOG_TABLENAME_PREFIX + DateTime.Now.Year.ToString() + CommonUtils.MONTHS[(int)month];
+                String tableName = LOG_TABLENAME_PREFIX + DateTime.Now.Year.ToString() + CommonUtils.MONTHS[month];
                 if(!dataManager.tableExists(LOG_DATABASENAME, tableName))
                     return -1;
 
