@@ -32,7 +32,7 @@ namespace BrateVan.Tests
 
     [Fact]
     public void StartupUriNamesCompiledMainWindow() {
-      string app = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "004_BraroRio", "src", "App.xaml");
+      string app = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "BraroRio", "src", "App.xaml");
       string startupUri = XDocument.Load(app).Root.Attribute("StartupUri").Value;
       List<string> pages = new List<string>();
       using (ResourceReader resources = new ResourceReader(typeof(WS).Assembly.GetManifestResourceStream("BraroRio.g.resources")))

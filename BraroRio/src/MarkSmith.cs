@@ -26,20 +26,20 @@ namespace BraroRio
             {
                 if (AdpuLength == 22) tmpReader.DtcoProtocol = SCARD_PROTOCOL_T1;
                 if (AdpuLength == 21) tmpReader.DtcoProtocol = SCARD_PROTOCOL_T0;
-                Log.writeInfo(String.Format("TCardReader_Read - reader \"{0}\" - protocol detection internal authentication - set DtcoProtocol to {1}", tmpReader.ReaderName, tmpReader.DtcoProtocol == 0x01 ? "SCARD_PROTOCOL_T0" : "SCARD_PROTOCOL_T1"));                              
+                Log.writeInfo(String.Format("TCardReader_Read - reader \"{0}\" - protocol detection internal authentication - set DtcoProtocol to {1}", tmpReader.ReaderName, tmpReader.DtcoProtocol == SCARD_PROTOCOL_T0 ? "SCARD_PROTOCOL_T0" : "SCARD_PROTOCOL_T1"));                              
             }
             //Prorocol detection by "READ SECURE MESSAGING"
             if (ADPU[0] == 0x0C && ADPU[1] == 0xB0)
             {                
                 if (AdpuLength == 15) tmpReader.DtcoProtocol = SCARD_PROTOCOL_T1;
                 if (AdpuLength == 14) tmpReader.DtcoProtocol = SCARD_PROTOCOL_T0;
-                Log.writeInfo(String.Format("TCardReader_Read - reader \"{0}\" - protocol detection Read secure messaging - set DtcoProtocol to {1}", tmpReader.ReaderName, tmpReader.DtcoProtocol == 0x01 ? "SCARD_PROTOCOL_T0" : "SCARD_PROTOCOL_T1"));             
+                Log.writeInfo(String.Format("TCardReader_Read - reader \"{0}\" - protocol detection Read secure messaging - set DtcoProtocol to {1}", tmpReader.ReaderName, tmpReader.DtcoProtocol == SCARD_PROTOCOL_T0 ? "SCARD_PROTOCOL_T0" : "SCARD_PROTOCOL_T1"));             
             }
             //Prorocol detection by "UPDATE SECURE MESSAGING"
             if (ADPU[0] == 0x0C && ADPU[1] == 0xD6)
             {               
                 if ((ADPU[6] + 13) == AdpuLength) tmpReader.DtcoProtocol = SCARD_PROTOCOL_T0; else tmpReader.DtcoProtocol = SCARD_PROTOCOL_T1;
-                Log.writeInfo(String.Format("TCardReader_Read - reader \"{0}\" - protocol detection Update secure messaging - set DtcoProtocol to {1}", tmpReader.ReaderName, tmpReader.DtcoProtocol == 0x01 ? "SCARD_PROTOCOL_T0" : "SCARD_PROTOCOL_T1"));                                
+                Log.writeInfo(String.Format("TCardReader_Read - reader \"{0}\" - protocol detection Update secure messaging - set DtcoProtocol to {1}", tmpReader.ReaderName, tmpReader.DtcoProtocol == SCARD_PROTOCOL_T0 ? "SCARD_PROTOCOL_T0" : "SCARD_PROTOCOL_T1"));                                
             }
             //equal protocol CheckCardRead->OK
             if (tmpReader.ActiveProtocol == tmpReader.DtcoProtocol)
